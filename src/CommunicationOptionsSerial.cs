@@ -1,0 +1,53 @@
+using System;
+using LORRIVEX.Comms.Serial;
+using LORRIVEX.Comms.Devices;
+
+namespace LORRIVEX.Comms.DeviceConfiguration
+{
+    [Serializable()]
+    public class CommunicationOptionsSerial : CommunicationOptions
+    {
+        #region Properties
+        public uint PortNumber
+        {
+            get;
+            set;
+        }
+
+        public Int32 BaudRate
+        {
+            get;
+            set;
+        }
+
+        public override Comms.Devices.Device.CommunicationModes CommunicationMode
+        {
+            get
+            {
+                return Devices.Device.CommunicationModes.SERIAL;
+            }
+        }
+        #endregion
+        #region Constructor
+        public CommunicationOptionsSerial()
+			: base()
+		{
+            SetPropertyValue("Type", "SERIAL");
+		}
+
+        protected override bool IsValidPropertyValue(string propertyName, object propertyValue)
+        {
+            return base.IsValidPropertyValue(propertyName, propertyValue);
+        }
+
+        public override ICommunication CreateCommsChannel()
+        {
+            Serial_Client comms = new Serial_Client();
+            comms.BaudRate = BaudRate;
+            comms.PortNumber = PortNumber;
+            return comms;
+        }
+
+        #endregion
+    }
+}
