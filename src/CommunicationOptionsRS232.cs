@@ -112,11 +112,11 @@ namespace LORRIVEX.Comms.DeviceConfiguration
             }
         }
 
-        public override Comms.Devices.Device.CommunicationModes CommunicationMode
+        public override Device.CommunicationModes CommunicationMode
         {
             get
             {
-                return Devices.Device.CommunicationModes.RS232;
+                return Device.CommunicationModes.RS232;
             }
         }
 

@@ -57,11 +57,11 @@ namespace LORRIVEX.Comms.DeviceConfiguration
             }
         }
 
-        public override Comms.Devices.Device.CommunicationModes CommunicationMode
+        public override Device.CommunicationModes CommunicationMode
         {
             get
             {
-                return Devices.Device.CommunicationModes.RS485;
+                return Device.CommunicationModes.RS485;
             }
         }
         #endregion

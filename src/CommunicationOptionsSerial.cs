@@ -20,11 +20,11 @@ namespace LORRIVEX.Comms.DeviceConfiguration
             set;
         }
 
-        public override Comms.Devices.Device.CommunicationModes CommunicationMode
+        public override Device.CommunicationModes CommunicationMode
         {
             get
             {
-                return Devices.Device.CommunicationModes.SERIAL;
+                return Device.CommunicationModes.SERIAL;
             }
         }
         #endregion

@@ -45,7 +45,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration
         {
             get
             {
-                return Devices.Device.CommunicationModes.TCPIP;
+                return Device.CommunicationModes.TCPIP;
             }
         }
 		#endregion

@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Xml;
 
-using LORRIVEX.Comms.Configs;
 using System.Collections.Generic;
 using LORRIVEX.Comms.DeviceConfiguration.Configurators;
 using LORRIVEX.Logging;

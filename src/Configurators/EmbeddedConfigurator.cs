@@ -705,7 +705,9 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
             return success;
         }
 
-        private bool OpenChannel ()
+        protected NTGClient NtgClient { get { return _ntgClient; } }
+
+        protected bool OpenChannel ()
         {
             CommunicationOptions communicationOptions = null;
             bool result = false;

@@ -25,9 +25,10 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
         /// Shared by both clients. It is created by OpenCommsChannel and reused only while it is
         /// still open.
         /// </summary>
-        ICommunication _commChannel = null;
+        protected ICommunication _commChannel = null;
         NTGClient _ntgClient = null;
-        Commander _funlineClient = null;
+        protected Commander _funlineClient = null;
+        protected bool _terminalWasInMasterMode = false;
 
         public EmbeddedFunlineConfigurator(Device deviceInformation) : base(deviceInformation)
         {
@@ -129,7 +130,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
         /// reply is not inspected, so success means only that the channel opened and the send did
         /// not throw.
         /// </summary>
-        private bool ChangeToFunLineCommunication()
+        protected bool ChangeToFunLineCommunication()
         {
             bool retValue = false;
 
@@ -176,13 +177,14 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
         /// 0x55. Then WRITE_USER_BUFFER_ITEM (0x85) with data 0x01 is sent, and success requires a
         /// reply with code 0x95 and first data byte 0x00 within 2 seconds.
         /// </summary>
-        private bool ChangeToNTGCommunication()
+        protected bool ChangeToNTGCommunication()
         {
             bool retValue = false;
 
             try
             {
                 ApplicationLogger.LogInformation("Change communication protocol to NTG...");
+                _terminalWasInMasterMode = false;
 
                 if (OpenFunLineChannel())
                 {
@@ -204,6 +206,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                         //RESET_RESPONSE 		0xE5
                         if (Convert.ToByte(cmd.CommandCode) == 0xE5)
                         {
+                            _terminalWasInMasterMode = true;
                             cmd.CommandAddress = 0x00;
                             //READY_FROM_HOST		0xF5
                             cmd.CommandCode = (Command.FunLineCommands)0xF5;
@@ -360,7 +363,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
         /// Puts a FunLine Commander on the shared channel and returns the result of opening it;
         /// false if the channel could not be opened.
         /// </summary>
-        private bool OpenFunLineChannel()
+        protected bool OpenFunLineChannel()
         {
             bool retValue = false;
 

@@ -830,7 +830,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
         /// on a little-endian machine. For WORD and the four-byte types it reverses the passed
         /// array in place, not a copy.
         /// </summary>
-        private static string ConvertValueToString(byte[] value, NTGConfigurationDataType inputDataType, System.Globalization.CultureInfo convertCulture, bool isMaxValue)
+        internal static string ConvertValueToString(byte[] value, NTGConfigurationDataType inputDataType, System.Globalization.CultureInfo convertCulture, bool isMaxValue)
         {
             string conversion = string.Empty;
             uint temporary;

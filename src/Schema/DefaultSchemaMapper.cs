@@ -45,7 +45,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Schema
         // special securities
 
         // no access
-        protected static readonly String _readOnlySecurity = "bacfKnCbXb2FcvhEzxUdrw==";
+        protected internal static readonly String _readOnlySecurity = "bacfKnCbXb2FcvhEzxUdrw==";
 
         // superuserSecurity
         protected static readonly String _superuserSecurity = "wrqVjenh7BNkQpgjPhh4ow==";
@@ -55,7 +55,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Schema
         /// by the default mapping, and the three DAT values become the inner text of the DAT nodes
         /// built by CreateDATNodes.
         /// </summary>
-        protected static readonly String _defaultSecurity = "Hqgh45WdWYlx9vxmxPAe9w==";
+        protected internal static readonly String _defaultSecurity = "Hqgh45WdWYlx9vxmxPAe9w==";
         protected static readonly String _defaultDAT1Security = "3QTiOwOoHmdRw1BJ8wXtrA==";
         protected static readonly String _defaultDAT2Security = "b0PXugr4Fpdy8ZCCdVJsMA==";
         protected static readonly String _defaultDAT3Security = "zqQH5i8D4Q9W5aHqzD/Zfg==";

@@ -152,10 +152,8 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Schema
                         // dont allow readonly from device, fallback to read only (even if write access)
 
                         if (((XmlElement)node).HasAttribute("READONLY")) {
-                            // This relies on a SECURITY attribute being present after the import;
-                            // if there is none, the exception ends the mapping through the catch
-                            // block below.
-                            node.Attributes.GetNamedItem("SECURITY").Value = _readOnlySecurity;
+                            // Creates the SECURITY attribute where the schema element has none.
+                            SetReadOnlySecurity((XmlElement)node);
                         } 
                     }
 
