@@ -210,12 +210,10 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
 					result = new byte[6];
 
 					value = value.Replace(",", ".");
-					decimal f = decimal.Parse(value, new System.Globalization.CultureInfo("en-US"));
-					value = String.Format("{0:0.00}", f);
-					value = value.Replace(",", ".");
 
+					// the address comes as eight hex digits, as UnmapDataType writes it
 					string[] tmpIP = value.Split('.');
-					Byte[] tmpByte4 = BitConverter.GetBytes(Int32.Parse(tmpIP[0]));
+					Byte[] tmpByte4 = BitConverter.GetBytes(Int32.Parse(tmpIP[0], NumberStyles.HexNumber));
 					Array.Reverse(tmpByte4);
 					Array.Copy(tmpByte4, result, tmpByte4.Length);
 
@@ -374,6 +372,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
 					}
 					break;
 
+				case "LIST":
 				case "VALUE_LIST":
 					//use VALUESLIST attribute from xml to convert value
 					if (!element.HasAttribute("VALUESLIST"))

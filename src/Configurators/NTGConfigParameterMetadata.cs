@@ -727,6 +727,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                             x = false;
                         }
                         break;
+                    case "LIST":
                     case "VALUE_LIST":
                         try
                         {
@@ -803,8 +804,8 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                     case "DECIMAL":
                         element.Attributes["DATATYPE"].Value = "DECIMAL";
                         break;
-                    // Any other device type, including the LIST and LINE_LIST names, is shown as
-                    // plain text.
+                    // Any other device type, including the LINE_LIST name, is shown as plain
+                    // text.
                     default:
                         element.Attributes["DATATYPE"].Value = "TEXT";
                         break;
@@ -827,8 +828,8 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
         /// <summary>
         /// Turns raw wire bytes into the text used for values, limits and defaults. Multi-byte
         /// numbers are stored big-endian. Array.Reverse flips them before BitConverter reads them
-        /// on a little-endian machine. For WORD and the four-byte types it reverses the passed
-        /// array in place, not a copy.
+        /// on a little-endian machine. For WORD and the four-byte types it reverses a copy, so the
+        /// passed array stays as it is.
         /// </summary>
         internal static string ConvertValueToString(byte[] value, NTGConfigurationDataType inputDataType, System.Globalization.CultureInfo convertCulture, bool isMaxValue)
         {
@@ -845,7 +846,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                 case NTGConfigurationDataType.WORD:
                     // For example {0x01, 0x02} is reversed to {0x02, 0x01} and read as 258; only
                     // the first two bytes are used.
-                    Array.Reverse(value);
+                    value = value.Reverse().ToArray();
                     temporary = BitConverter.ToUInt16(value, 0);
                     conversion = temporary.ToString();
                     break;
@@ -855,7 +856,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                 case NTGConfigurationDataType.DAYS_SINCE:
                     // Four bytes, handled the same way, so {0, 0, 0, 10} gives "10"; a DAYS_SINCE
                     // count is later added to the base date by MapDataType.
-                    Array.Reverse(value);
+                    value = value.Reverse().ToArray();
                     temporary = BitConverter.ToUInt32(value, 0);
                     conversion = temporary.ToString();
                     break;

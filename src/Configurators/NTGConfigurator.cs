@@ -176,14 +176,15 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                         configParameter.DataBytes = matchingParameter.DataBytes;
                         configParameter.Value = NTGConfigParameter.ConvertValueToByteArray(fieldNode.InnerText, configParameter);
 
-                        //only add parameter to send list if it has actually changed
-                        if (fieldNode.InnerText != NTGConfigParameterMetadata.ConvertValueToString(matchingParameter.Value, matchingParameter.ParamType, DeviceCulture, false))
+                        //only add parameter to send list if it has actually changed, by its bytes or by its text
+                        if (configParameter.Value.SequenceEqual(matchingParameter.Value)
+                            || fieldNode.InnerText == NTGConfigParameterMetadata.ConvertValueToString(matchingParameter.Value, matchingParameter.ParamType, DeviceCulture, false))
                         {
-                            byteArraysToSend.Add(configParameter.ToByteArray());
+                            ApplicationLogger.LogInformation("parameter values match, skip sending parameter to device");
                         }
                         else
                         {
-                            ApplicationLogger.LogInformation("parameter values match, skip sending parameter to device");
+                            byteArraysToSend.Add(configParameter.ToByteArray());
                         }
                     }
                     else
