@@ -274,9 +274,10 @@ namespace LORRIVEX.Comms.DeviceConfiguration
                     returnValue = Convert.ToString(value);
                     break;
                 case G7ParameterType.VALUE_LIST:
-                    // For non-null text, Int32.Parse gives the same Int32 as the Convert.ToInt32
-                    // call in the other overload.
-                    returnValue = Int32.Parse(value.ToString());
+                    // The form "entry#list", as UnmapDataType writes it, gives the entry's index in
+                    // the list; other text is parsed as the index, as in the other overload.
+                    string[] entries = value.ToString().Split('#');
+                    returnValue = entries.Length > 1 ? Array.IndexOf(entries, entries[0], 1) - 1 : Int32.Parse(entries[0]);
                     break;
                 case G7ParameterType.PRINTABLE_STRING:
                 case G7ParameterType.UTCTIME:

@@ -588,6 +588,10 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                         {
                             cfgParam = CreateConfigParameterForXmlFieldNode((XmlElement)node);
 
+                            // turn the mapped text (dates, ip addresses, value lists) back into the device's form
+                            if (!UnmapDataType((XmlElement)node, cfgParam.ParamType.ToString()))
+                                continue;
+
                             dynamic originalValue = G7ConfigParameter.ConvertValueToMatchingDataType(node.InnerText, cfgParam.ParamType);
                             dynamic newValue = G7ConfigParameter.ConvertValueToMatchingDataType(cfgParam.ParameterValue, cfgParam.ParamType);
 
@@ -690,7 +694,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
 
         /// <summary>
         /// takes the name of an XmlElement and searches the ConfigurationParameter object array of the configurator;
-        /// the decoded element name is compared with the lower-case parameter name without spaces (or without '#')
+        /// the decoded element name in lower case is compared with the lower-case parameter name without spaces (or without '#')
         /// </summary>
         /// <param name="element">the element whose name is searched for</param>
         /// <param name="retVal">a copy of the matching config parameter or null in case there was no such parameter</param>
@@ -705,7 +709,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
             try
             {
                 // spaces don't count
-                string decodedName = XmlConvert.DecodeName(element.Name);
+                string decodedName = XmlConvert.DecodeName(element.Name).ToLower();
 
                 newObject = this.ConfigurationParameters
                     .Where(x => decodedName == (x.Name.Contains(" ") ? x.Name.Replace(" ", "").ToLower() : x.Name.ToString().ToLower()))
