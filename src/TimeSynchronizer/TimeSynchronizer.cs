@@ -303,7 +303,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.TimeSynchronizer
                     }
                     else
                     {
-                        foreach (System.Net.IPAddress ipAddress in Instance.Targets)
+                        foreach (System.Net.IPAddress ipAddress in Targets)
                         {
                             try
                             {
@@ -315,7 +315,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.TimeSynchronizer
                                 ntg50Device.CommunicationOptions.Add(tcpOption);
 
                                 Configurators.NTGConfigurator ntg50configurator = new LORRIVEX.Comms.DeviceConfiguration.Configurators.NTGConfigurator(ntg50Device);
-                                DateTime timeNow = Instance.GetCurrentTime();
+                                DateTime timeNow = currentTime;
                                 bool status = ntg50configurator.SetDeviceDateTime(timeNow);
                             }
                             catch (Exception e)
