@@ -65,7 +65,8 @@ namespace LORRIVEX.Comms.Devices.StandIns
         }
 
         /// <summary>
-        /// Adds a parameter; address is the start of the set records that change it.
+        /// Adds a parameter; address is the start of the set records that change it. A set record
+        /// for no parameter is accepted and kept only in Received.
         /// </summary>
         public void AddParameter(byte[] address, byte[] descriptor, byte[] value)
         {
@@ -186,7 +187,7 @@ namespace LORRIVEX.Comms.Devices.StandIns
                 case (ushort)NTGCommands.SET_CONFIGURATION_PARAMETER:
                     Parameter parameter = _parameters.FirstOrDefault(p => data.Length > p.Address.Length && data.Take(p.Address.Length).SequenceEqual(p.Address));
                     if (parameter == null)
-                        return new byte[] { 1 };
+                        return new byte[] { 0 };
                     byte[] value = data.Skip(parameter.Address.Length + 1).ToArray();
                     // a list's value is its two-byte selection followed by the options
                     parameter.Value = data[parameter.Address.Length] == ListType ? value.Concat(parameter.Value.Skip(2)).ToArray() : value;
