@@ -44,11 +44,16 @@ namespace LORRIVEX.Comms
 
         public int BytesToRead
         {
-            get { lock (_inBuffer) return _inBuffer.Count; }
+            get
+            {
+                Poll();
+                lock (_inBuffer) return _inBuffer.Count;
+            }
         }
 
         public int ReadBytes(out byte[] data)
         {
+            Poll();
             lock (_inBuffer)
             {
                 data = _inBuffer.ToArray();
@@ -60,6 +65,14 @@ namespace LORRIVEX.Comms
         public void ClearInBuffer()
         {
             lock (_inBuffer) _inBuffer.Clear();
+        }
+
+        /// <summary>
+        /// Takes what the channel has received so far into the buffer, for channels that do not
+        /// report it at once.
+        /// </summary>
+        protected virtual void Poll()
+        {
         }
 
         protected void OnReceived(byte[] data, int count)
@@ -211,11 +224,13 @@ namespace LORRIVEX.Comms.Serial
                 _port.Handshake = Handshake;
                 _port.ReadTimeout = ReadTimeout;
                 _port.Open();
+                // a freshly opened line starts with nothing received
+                _port.DiscardInBuffer();
                 if (DTREnable)
                     _port.DtrEnable = true;
                 if (RTSEnable)
                     _port.RtsEnable = true;
-                _port.DataReceived += (sender, e) => Receive();
+                _port.DataReceived += (sender, e) => Poll();
                 return true;
             }
             catch (Exception)
@@ -225,21 +240,27 @@ namespace LORRIVEX.Comms.Serial
             }
         }
 
-        private void Receive()
+        /// <summary>
+        /// Reads what the port holds; the port's DataReceived event comes late.
+        /// </summary>
+        protected override void Poll()
         {
-            try
+            lock (this)
             {
-                SerialPort port = _port;
-                int count = port.BytesToRead;
-                if (count > 0)
+                try
                 {
-                    byte[] data = new byte[count];
-                    count = port.Read(data, 0, count);
-                    OnReceived(data, count);
+                    SerialPort port = _port;
+                    int count = port == null ? 0 : port.BytesToRead;
+                    if (count > 0)
+                    {
+                        byte[] data = new byte[count];
+                        count = port.Read(data, 0, count);
+                        OnReceived(data, count);
+                    }
                 }
-            }
-            catch (Exception)
-            {
+                catch (Exception)
+                {
+                }
             }
         }
 

@@ -1,7 +1,8 @@
 // Stand-in for an NTG device (a terminal, or the NTG2 dongle with its door locks), which is another
 // machine: a TCP listener on 127.0.0.1 that answers each NTG frame (NTGFrame) with one reply. It
 // holds only what its creator gives it: group records, parameters, a clock, a reset status and
-// replies per command code. It keeps every command it received.
+// replies per command code. It keeps every command it received. NTGDeviceStandIn.Serial.cs serves it
+// on a pseudo-terminal as well.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,7 +14,7 @@ using LORRIVEX.Comms.Devices.NTG;
 
 namespace LORRIVEX.Comms.Devices.StandIns
 {
-    public class NTGDeviceStandIn : IDisposable
+    public partial class NTGDeviceStandIn : IDisposable
     {
         /// <summary>
         /// A parameter: the prefix of a set record that names it (for example GID, SubGID and
@@ -221,6 +222,7 @@ namespace LORRIVEX.Comms.Devices.StandIns
         public void Dispose()
         {
             _listener.Stop();
+            CloseSerialLine();
         }
     }
 }

@@ -160,11 +160,11 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
 
                 if (retValue)
                 {
-                    ApplicationLogger.LogDebug("Succesfully changed to NTG protocol.");
+                    ApplicationLogger.LogDebug("Succesfully changed to Funline protocol.");
                 }
                 else
                 {
-                    ApplicationLogger.LogDebug("Failed to change to NTG protocol.");
+                    ApplicationLogger.LogDebug("Failed to change to Funline protocol.");
                 }
             }
 
@@ -273,11 +273,11 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
 
                 if (retValue)
                 {
-                    ApplicationLogger.LogDebug("Succesfully changed to Funline protocol.");
+                    ApplicationLogger.LogDebug("Succesfully changed to NTG protocol.");
                 }
                 else
                 {
-                    ApplicationLogger.LogDebug("Failed to change to Funline protocol.");
+                    ApplicationLogger.LogDebug("Failed to change to NTG protocol.");
                 }
             }
 
