@@ -6,19 +6,16 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using LORRIVEX.Utils;
 
 namespace LORRIVEX.Comms.Devices.StandIns
 {
-    public class ConfigManagerStandIn : IDisposable
+    public class ConfigManagerStandIn : LoopbackListener
     {
         private static readonly Regex Message = new Regex("<BOC>(.*?)<EOC>", RegexOptions.Singleline);
-        private readonly TcpListener _listener;
 
         /// <summary>The shared key the answer to the challenge must be encrypted with.</summary>
         public string Key { get; set; } = "YOUR_SHARED_SECRET_KEY";
@@ -29,33 +26,12 @@ namespace LORRIVEX.Comms.Devices.StandIns
         /// <summary>The date and time SETDATETIME gave; GETDATETIME sends it.</summary>
         public DateTime DateTime { get; set; } = new DateTime(2001, 1, 1);
 
-        public int Port { get; private set; }
-
         public ConfigManagerStandIn()
+            : base(0)
         {
-            _listener = new TcpListener(IPAddress.Loopback, 0);
-            _listener.Start();
-            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
-            new Thread(AcceptLoop) { IsBackground = true }.Start();
         }
 
-        private void AcceptLoop()
-        {
-            try
-            {
-                while (true)
-                {
-                    TcpClient client = _listener.AcceptTcpClient();
-                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
-                }
-            }
-            catch (Exception)
-            {
-                // the listener was stopped
-            }
-        }
-
-        private void Serve(TcpClient client)
+        protected override void Serve(TcpClient client)
         {
             using (client)
             {
@@ -137,11 +113,6 @@ namespace LORRIVEX.Comms.Devices.StandIns
         {
             byte[] data = Encoding.Latin1.GetBytes("<BOC>" + message + "<EOC>");
             stream.Write(data, 0, data.Length);
-        }
-
-        public void Dispose()
-        {
-            _listener.Stop();
         }
     }
 }

@@ -7,14 +7,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using LORRIVEX.Comms.Devices.NTG;
 
 namespace LORRIVEX.Comms.Devices.StandIns
 {
-    public partial class NTGDeviceStandIn : IDisposable
+    public partial class NTGDeviceStandIn : LoopbackListener
     {
         /// <summary>
         /// A parameter: the prefix of a set record that names it (for example GID, SubGID and
@@ -37,7 +35,6 @@ namespace LORRIVEX.Comms.Devices.StandIns
 
         private const byte ListType = 11;
 
-        private readonly TcpListener _listener;
         private readonly List<Parameter> _parameters = new List<Parameter>();
         private readonly Dictionary<ushort, Queue<Reply>> _replies = new Dictionary<ushort, Queue<Reply>>();
         private readonly List<NTGCommand> _received = new List<NTGCommand>();
@@ -52,17 +49,12 @@ namespace LORRIVEX.Comms.Devices.StandIns
         /// <summary>The status REGISTER_CLIENT answers with; 0 accepts the reset.</summary>
         public byte ResetStatus { get; set; }
 
-        public int Port { get; private set; }
-
         /// <summary>
         /// Listens on 127.0.0.1 at port, or at a free port for 0.
         /// </summary>
         public NTGDeviceStandIn(int port = 0)
+            : base(port)
         {
-            _listener = new TcpListener(IPAddress.Loopback, port);
-            _listener.Start();
-            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
-            new Thread(AcceptLoop) { IsBackground = true }.Start();
         }
 
         /// <summary>
@@ -107,23 +99,7 @@ namespace LORRIVEX.Comms.Devices.StandIns
             get { lock (_lock) return _received.ToList(); }
         }
 
-        private void AcceptLoop()
-        {
-            try
-            {
-                while (true)
-                {
-                    TcpClient client = _listener.AcceptTcpClient();
-                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
-                }
-            }
-            catch (Exception)
-            {
-                // the listener was stopped
-            }
-        }
-
-        private void Serve(TcpClient client)
+        protected override void Serve(TcpClient client)
         {
             using (client)
             {
@@ -219,9 +195,9 @@ namespace LORRIVEX.Comms.Devices.StandIns
             return i < records.Count ? new byte[] { 0 }.Concat(records[i]).ToArray() : new byte[] { 1 };
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            _listener.Stop();
+            base.Dispose();
             CloseSerialLine();
         }
     }
