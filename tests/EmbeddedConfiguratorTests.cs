@@ -32,13 +32,6 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Tests
             _device.Dispose();
         }
 
-        private static XmlDocument Load(string xml)
-        {
-            XmlDocument doc = new XmlDocument();
-            doc.LoadXml(xml);
-            return doc;
-        }
-
         [Fact]
         public void ConfigurationIsReadChangedAndSaved()
         {

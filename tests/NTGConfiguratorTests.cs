@@ -39,13 +39,6 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Tests
             NTGConfigurator.CompatibilityMode = false;
         }
 
-        private static XmlDocument Load(string xml)
-        {
-            XmlDocument doc = new XmlDocument();
-            doc.LoadXml(xml);
-            return doc;
-        }
-
         private static XmlElement Field(XmlDocument doc, string path)
         {
             return (XmlElement)doc.SelectSingleNode("/Configuration/" + path);

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Xml;
 using LORRIVEX.Comms.DeviceConfiguration.Configurators;
 using LORRIVEX.Comms.DeviceConfiguration.Schema;
 
@@ -55,6 +56,13 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Tests
             device.CommunicationMode = Device.CommunicationModes.TCPIP;
             device.CommunicationOptions.Add(new CommunicationOptionsTCP { PortNumber = port });
             return device;
+        }
+
+        public static XmlDocument Load(string xml)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(xml);
+            return doc;
         }
 
         public static T Configurator<T>(Device device) where T : ConfiguratorBase
