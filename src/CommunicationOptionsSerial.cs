@@ -10,14 +10,26 @@ namespace LORRIVEX.Comms.DeviceConfiguration
         #region Properties
         public uint PortNumber
         {
-            get;
-            set;
+            get
+            {
+                return Convert.ToUInt32(GetPropertyValue("PortNumber"));
+            }
+            set
+            {
+                SetPropertyValue("PortNumber", value);
+            }
         }
 
         public Int32 BaudRate
         {
-            get;
-            set;
+            get
+            {
+                return Convert.ToInt32(GetPropertyValue("BaudRate"));
+            }
+            set
+            {
+                SetPropertyValue("BaudRate", value);
+            }
         }
 
         public override Device.CommunicationModes CommunicationMode

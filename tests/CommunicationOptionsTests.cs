@@ -73,7 +73,10 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Tests
             Assert.Equal(4000, tcpCopy.PortNumber);
 
             Assert.IsType<CommunicationOptionsRS232>(CommunicationOptions.DeserializeDict(new CommunicationOptionsRS232().SnapshotDict()));
-            Assert.IsType<CommunicationOptionsSerial>(CommunicationOptions.DeserializeDict(new CommunicationOptionsSerial().SnapshotDict()));
+            CommunicationOptionsSerial serial = new CommunicationOptionsSerial { PortNumber = 4, BaudRate = 57600 };
+            CommunicationOptionsSerial serialCopy = Assert.IsType<CommunicationOptionsSerial>(CommunicationOptions.DeserializeDict(serial.SnapshotDict()));
+            Assert.Equal(4u, serialCopy.PortNumber);
+            Assert.Equal(57600, serialCopy.BaudRate);
         }
 
         [Fact]
