@@ -98,7 +98,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Tests
             Reply(CommandCodes.DongleConfiguration, 0);
             Reply(CommandCodes.DConfigDisconnectFromDongle, 0, 1);
             Reply(CommandCodes.GetFirmwareVersion, 0, 7);
-            Reply(CommandCodes.DConfigGetSerialNumber, 0, 0, 0x30, 0x39);
+            Reply(CommandCodes.DConfigGetSerialNumber, 0, 0, 0, 0x30, 0x39);
 
             Assert.Equal(DeviceTypeEnum.DL350DL360, _service.GetDeviceType(_channel));
             Assert.Equal(300, _service.GetDeviceAddress(_channel));
@@ -113,6 +113,16 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Tests
             Assert.Equal(new byte[] { 0, 0, 4 }, Sent(CommandCodes.DongleConfiguration)[0].Data);
             Assert.Equal(new uint[] { 12, 12 }, Sent(CommandCodes.DConfigDisconnectFromDongle).Select(c => c.DestinationAddress));
             Assert.Equal(12u, Sent(CommandCodes.DConfigGetSerialNumber).Single().DestinationAddress);
+        }
+
+        [Fact]
+        public void RepliesTooShortForTheirValueAreRefused()
+        {
+            Reply(CommandCodes.DongleConfiguration, 0, 0, 0, 0, 0, 0);
+            Reply(CommandCodes.DConfigGetSerialNumber, 0, 0, 0x30, 0x39);
+
+            Assert.Equal(DeviceTypeEnum.Unknown, _service.GetDeviceType(_channel));
+            Assert.Throws<DLInvalidResponseException>(() => _service.GetSerialNumber(_channel, 12));
         }
 
         [Fact]
@@ -252,6 +262,19 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Tests
             Assert.Equal(100, _progress.Last().Progress);
             Reply(CommandCodes.EnterBootLoader, 1);
             Assert.Throws<DLInvalidResponseException>(() => _service.EnterExitBootloader(_channel, true, 1));
+        }
+
+        [Fact]
+        public void FirmwareUnderTwentyBlocksIsSentWhole()
+        {
+            byte[] firmware = Enumerable.Range(0, 100).Select(i => (byte)i).ToArray();
+
+            _service.UpdateFirmware(_channel, new byte[] { 0xAA }, firmware, 1);
+
+            List<byte[]> blocks = Sent(CommandCodes.LoadFirmwareBlock).Select(c => c.Data).ToList();
+            Assert.Equal(5, blocks.Count);
+            Assert.Equal(new byte[] { 0, 5 }.Concat(firmware.Skip(96)), blocks[4]);
+            Assert.Equal(new byte[] { 0, 25, 50, 75, 100 }, _progress.Select(p => p.Progress));
         }
 
         [Fact]

@@ -349,7 +349,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.DL092.Services
 
                 response = client.SendCommand(command, true);
 
-                if (response != null && response.Data.Length > 5)
+                if (response != null && response.Data.Length > 6)
                 {
                     deviceType = (DeviceTypeEnum)response.Data[6];
                 }
@@ -597,7 +597,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.DL092.Services
                     throw new DLNoResponseException();
                 }
 
-                if (response.Data.Length <= 1)
+                if (response.Data.Length < 5)
                 {
                     throw new DLInvalidResponseException();
                 }
@@ -1409,7 +1409,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.DL092.Services
                         throw new DLInvalidResponseException("Loading firmware block failed");
                     }
 
-                    if (i % (numberOfChunks / 20) == 0)
+                    if (i % Math.Max(1, numberOfChunks / 20) == 0)
                     {
                         OnLoadingProgressChanged(new LoadingProgressChangedEventArgs()
                         {
