@@ -17,7 +17,8 @@ namespace LORRIVEX.Comms.Devices.StandIns
         /// <summary>
         /// A parameter: the prefix of a set record that names it (for example GID, SubGID and
         /// ItemID, or the GID length, the GID and the ItemID), its descriptor and its value. A
-        /// read returns the descriptor followed by the value.
+        /// read returns the descriptor followed by the value. The descriptor begins with the
+        /// address, the type and the declared data length.
         /// </summary>
         private class Parameter
         {
@@ -166,8 +167,10 @@ namespace LORRIVEX.Comms.Devices.StandIns
                     if (parameter == null)
                         return new byte[] { 0 };
                     byte[] value = data.Skip(parameter.Address.Length + 1).ToArray();
-                    // a list's value is its two-byte selection followed by the options
-                    parameter.Value = data[parameter.Address.Length] == ListType ? value.Concat(parameter.Value.Skip(2)).ToArray() : value;
+                    // a list's value is its two-byte selection followed by the options; a shorter
+                    // value of a fixed width is padded with zero bytes to the declared length
+                    int padding = Math.Max(0, parameter.Descriptor[parameter.Address.Length + 1] - value.Length);
+                    parameter.Value = data[parameter.Address.Length] == ListType ? value.Concat(parameter.Value.Skip(2)).ToArray() : value.Concat(new byte[padding]).ToArray();
                     return new byte[] { 0 };
                 case (ushort)NTGCommands.SET_DATETIME:
                     Clock = new DateTime(BitConverter.ToUInt16(data, 0), data[2], data[3], data[5], data[6], data[7]);

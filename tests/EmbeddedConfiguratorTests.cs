@@ -62,6 +62,20 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Tests
         }
 
         [Fact]
+        public void SavingTheFirstReadAgainUndoesTheChange()
+        {
+            EmbeddedConfigurator configurator = Configurator<EmbeddedConfigurator>(TcpDevice(_device.Port));
+            string firstRead = configurator.GetConfiguration();
+            XmlDocument doc = Load(firstRead);
+            doc.SelectSingleNode(PortPath).InnerText = "8080";
+
+            Assert.True(configurator.SaveConfiguration(doc.OuterXml));
+            Assert.True(configurator.SaveConfiguration(firstRead));
+
+            Assert.Equal(new byte[] { 0, 80 }, _device.GetValue(new byte[] { 1, 1, 1 }));
+        }
+
+        [Fact]
         public void FunlineConfiguratorOnTcpGoesStraightToNtg()
         {
             EmbeddedFunlineConfigurator configurator = Configurator<EmbeddedFunlineConfigurator>(TcpDevice(_device.Port));

@@ -26,7 +26,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Tests
             _device.Groups.Add(Group(Time, "Time"));
             _device.AddParameter(NtgAddress(new byte[] { 1 }, 9), Ntg(new byte[] { 1 }, 9, 1, 1, Name, "Id"), new byte[] { 1 });
             _device.AddParameter(NtgAddress(Network, 1), Ntg(Network, 1, 2, 2, Name, "Port"), new byte[] { 0, 80 });
-            _device.AddParameter(NtgAddress(Network, 2), Ntg(Network, 2, 12, 6, Name, "Address"), new byte[] { 0xC0, 0xA8, 1, 10, 0, 0 });
+            _device.AddParameter(NtgAddress(Network, 2), Ntg(Network, 2, 12, 6, Name, "Address"), new byte[] { 0xC0, 0xA8, 1, 10, 1, 0xBB });
             _device.AddParameter(NtgAddress(Network, 3), Ntg(Network, 3, 2, 2, Name | Default | NotSetYet, "Timeout", new byte[] { 0, 10 }), new byte[] { 0, 0 });
             _device.AddParameter(NtgAddress(Time, 1), Ntg(Time, 1, 9, 4, Name, "Date"), new byte[] { 0, 0, 0x23, 0x28 });
             _device.AddParameter(NtgAddress(Time, 2), Ntg(Time, 2, 11, 0, Name, "Mode"), new byte[] { 0, 1, 5 }.Concat("A#B#C".Select(c => (byte)c)).ToArray());
@@ -103,7 +103,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Tests
             Assert.Equal(new[] { 1, 2, 3 }, sent.Where(r => r[2] == 1).Select(r => (int)r[3]).OrderBy(i => i));
             Assert.Equal(new[] { 1, 2 }, sent.Where(r => r[2] == 2).Select(r => (int)r[3]).OrderBy(i => i));
             Assert.Equal(new byte[] { 0x1F, 0x90 }, _device.GetValue(NtgAddress(Network, 1)));
-            Assert.Equal(new byte[] { 10, 0, 0, 7, 0, 0 }, _device.GetValue(NtgAddress(Network, 2)));
+            Assert.Equal(new byte[] { 10, 0, 0, 7, 1, 0xBB }, _device.GetValue(NtgAddress(Network, 2)));
 
             doc = Load(Configurator<NTGConfigurator>(TcpDevice(_device.Port)).GetConfiguration());
             Assert.Equal("8080", Field(doc, "Network/Port").InnerText);
@@ -111,6 +111,36 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Tests
             Assert.Equal(date.ToString("G", DeAt), Field(doc, "Time/Date").InnerText);
             Assert.Equal("C", Field(doc, "Time/Mode").InnerText);
             Assert.Equal("3", Field(doc, "Time/Level").InnerText);
+        }
+
+        [Fact]
+        public void UnchangedAddressIsNotSent()
+        {
+            NTGConfigurator configurator = Configurator<NTGConfigurator>(TcpDevice(_device.Port));
+            XmlDocument doc = Load(configurator.GetConfiguration());
+            Field(doc, "Network/Port").InnerText = "8080";
+
+            Assert.True(configurator.SaveConfiguration(doc.OuterXml));
+
+            Assert.Equal(new byte[] { 0x1F, 0x90 }, _device.GetValue(NtgAddress(Network, 1)));
+            Assert.DoesNotContain(_device.Received, c => c.Code == (ushort)NTGCommands.SET_CONFIGURATION_PARAMETER && c.Data.Take(4).SequenceEqual(NtgAddress(Network, 2)));
+            Assert.Equal(new byte[] { 0xC0, 0xA8, 1, 10, 1, 0xBB }, _device.GetValue(NtgAddress(Network, 2)));
+        }
+
+        [Fact]
+        public void ShorterTextIsStoredInItsFixedWidth()
+        {
+            _device.AddParameter(NtgAddress(Network, 4), Ntg(Network, 4, 6, 10, Name, "Host"), "lrx-term01".Select(c => (byte)c).ToArray());
+            NTGConfigurator configurator = Configurator<NTGConfigurator>(TcpDevice(_device.Port));
+            XmlDocument doc = Load(configurator.GetConfiguration());
+            Field(doc, "Network/Host").InnerText = "gate7";
+
+            Assert.True(configurator.SaveConfiguration(doc.OuterXml));
+
+            Assert.Equal("gate7\0\0\0\0\0".Select(c => (byte)c), _device.GetValue(NtgAddress(Network, 4)));
+            configurator = Configurator<NTGConfigurator>(TcpDevice(_device.Port));
+            Assert.Equal("gate7", Field(Load(configurator.GetConfiguration()), "Network/Host").InnerText);
+            Assert.Empty(configurator.ErrorList);
         }
 
         [Fact]

@@ -624,6 +624,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                         this.OpenChannel();
                         storedParams = _ntgClient.SetConfiguration(byteArraysToSend);
                         _ntgClient.Close(true);
+                        _configParameters = null;
                         retVal = (storedParams == byteArraysToSend.Count);
                         
                         if (!retVal)

@@ -14,6 +14,7 @@ using System.Threading;
 using System.Xml;
 using LORRIVEX.Comms.DeviceConfiguration.Schema;
 using LORRIVEX.Comms.Devices.FunLine;
+using LORRIVEX.Comms.Devices.NTG.Business;
 using LORRIVEX.Logging;
 using LORRIVEX.Utils;
 
@@ -175,6 +176,11 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                         configParameter.ParamType = matchingParameter.ParamType;
                         configParameter.DataBytes = matchingParameter.DataBytes;
                         configParameter.Value = NTGConfigParameter.ConvertValueToByteArray(fieldNode.InnerText, configParameter);
+                        //the XML shows an address without its port: the device keeps its own
+                        if (configParameter.ParamType == NTGConfigurationDataType.IPADDRESS)
+                        {
+                            Array.Copy(matchingParameter.Value, 4, configParameter.Value, 4, 2);
+                        }
 
                         //only add parameter to send list if it has actually changed, by its bytes or by its text
                         if (configParameter.Value.SequenceEqual(matchingParameter.Value)
