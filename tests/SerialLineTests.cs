@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Xml;
 using LORRIVEX.Comms.DeviceConfiguration.Configurators;
 using LORRIVEX.Comms.Devices.StandIns;
@@ -80,6 +81,8 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Tests
 
             Assert.Contains("<Level", xml);
             Assert.False(_terminal.InNtgMode);
+            // the terminal reads the line on its own thread
+            SpinWait.SpinUntil(() => !_terminal.WaitingForHost, 2000);
             Assert.False(_terminal.WaitingForHost);
         }
     }
