@@ -101,9 +101,9 @@ namespace LORRIVEX.Comms.DeviceConfiguration
                     }
                     break;
                 case ParameterType.WORD:
-                    data = new byte[2];
                     if(UInt32.TryParse(value, out wDataValue))
                     {
+                        data = new byte[2];
                         for (int i = 0; i < 2; i++)
                         {
                             dataValue = (byte)(wDataValue % 0x100);
@@ -115,9 +115,9 @@ namespace LORRIVEX.Comms.DeviceConfiguration
                 case ParameterType.DWORD:
                 case ParameterType.DAYS_SINCE:
                 case ParameterType.SECONDS_SINCE:
-                    data = new byte[4];
                     if (UInt32.TryParse(value, out wDataValue))
                     {
+                        data = new byte[4];
                         for(int i=0;i<4;i++)
                         {
                             dataValue = (byte)(wDataValue % 0x100);

@@ -9,6 +9,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml;
 using LORRIVEX.Logging;
 using System.Text.RegularExpressions;
@@ -170,8 +171,8 @@ namespace LORRIVEX.Comms.DeviceConfiguration
         /// </summary>
         public static object ConvertValueToMatchingDataType(dynamic value, G7ParameterType inputDataType, List<String> valueList)
         {
-            // Starts as a boxed int 0, and no case covers UNKNOWN, PASSWORD or HEX_STR_PASSWORD,
-            // so for those types this overload returns int 0 instead of the value.
+            // Starts as a boxed int 0, and no case covers UNKNOWN, so for that type this overload
+            // returns int 0 instead of the value.
             object returnValue = 0;
 
             switch (inputDataType)
@@ -217,12 +218,13 @@ namespace LORRIVEX.Comms.DeviceConfiguration
                     returnValue = Convert.ToString(value);
                     break;
                 case G7ParameterType.NUMBER_STRING:
+                case G7ParameterType.PASSWORD:
+                case G7ParameterType.HEX_STR_PASSWORD:
                     returnValue = Convert.ToString(value); 
                     break;
                 case G7ParameterType.DECIMAL:
-                    // decimal.Parse uses the current culture, so whether "1,5" or "1.5" is read as
-                    // one and a half depends on the machine's culture settings.
-                    returnValue = (decimal)decimal.Parse(value.ToString());
+                    // The file writes decimals with a dot, whatever the machine's culture.
+                    returnValue = (decimal)decimal.Parse(value.ToString(), CultureInfo.InvariantCulture);
                     break;
                 default:
                     break;
@@ -238,11 +240,11 @@ namespace LORRIVEX.Comms.DeviceConfiguration
         /// </summary>
         public static object ConvertValueToMatchingDataType(dynamic value, G7ParameterType inputDataType)
         {
-            // Gives the same conversions as the overload above, with two differences. PASSWORD and
-            // HEX_STR_PASSWORD are returned as strings. Every type without a case, such as
-            // UNKNOWN, falls to the default and also becomes a string, so the initial 0 is always
-            // overwritten.
+            // Gives the same conversions as the overload above, except that every type without a
+            // case, such as UNKNOWN, falls to the default and also becomes a string, so the initial
+            // 0 is always overwritten. A value not set yet stays null.
             object returnValue = 0;
+            if (value == null) return null;
 
             switch (inputDataType)
             {
@@ -290,7 +292,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration
                     returnValue = Convert.ToString(value);
                     break;
                 case G7ParameterType.DECIMAL:
-                    returnValue = (decimal)decimal.Parse(value.ToString());
+                    returnValue = (decimal)decimal.Parse(value.ToString(), CultureInfo.InvariantCulture);
                     break;
                 default:
                     returnValue = Convert.ToString(value);

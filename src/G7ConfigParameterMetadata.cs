@@ -125,6 +125,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration
 		internal static string ConvertValueToString(dynamic value, G7ParameterType inputDataType, List<string> ValueList)
 		{
 			string converted = "";
+			if (value == null) return converted;
 
 			switch(inputDataType)
 			{
@@ -178,8 +179,8 @@ namespace LORRIVEX.Comms.DeviceConfiguration
 					converted = Convert.ToString(value);
 					break;					
 				case G7ParameterType.DECIMAL:
-					decimal val2 = decimal.Parse(value);
-					converted = val2.ToString();
+					decimal val2 = decimal.Parse(value, CultureInfo.InvariantCulture);
+					converted = val2.ToString(CultureInfo.InvariantCulture);
 					break;
 			}
 
@@ -227,7 +228,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration
 			try
 			{
 				//name the node as the parameter name
-				newElement = outputDoc.CreateElement(modifiedName);
+				newElement = outputDoc.CreateElement(XmlConvert.EncodeName(modifiedName));
 			}
 			catch(Exception ex)
 			{
@@ -529,8 +530,8 @@ namespace LORRIVEX.Comms.DeviceConfiguration
 								{
 									// if the xml follows the format 'text # lists', then the if statement should always pass.
 									// if it happens to fall through, then something's wrong with the xml file
-									element.InnerText = " # ";
 									ApplicationLogger.LogError(string.Format("could not map datatype for this parameter: {0}", element.InnerText));
+									element.InnerText = " # ";
 								}
 							}
 							catch (Exception ex)

@@ -26,6 +26,9 @@ namespace LORRIVEX.Comms.Devices.StandIns
         /// <summary>The date and time SETDATETIME gave; GETDATETIME sends it.</summary>
         public DateTime DateTime { get; set; } = new DateTime(2001, 1, 1);
 
+        /// <summary>Whether GETDATETIME is followed by the date; when false the plug-in sends none.</summary>
+        public bool SendsDateTime { get; set; } = true;
+
         public ConfigManagerStandIn()
             : base(0)
         {
@@ -83,7 +86,8 @@ namespace LORRIVEX.Comms.Devices.StandIns
                                             break;
                                         case "GETDATETIME":
                                             Send(stream, message);
-                                            Send(stream, DateTime.ToString("s", new CultureInfo("en-US")));
+                                            if (SendsDateTime)
+                                                Send(stream, DateTime.ToString("s", new CultureInfo("en-US")));
                                             break;
                                         case "GETCONFIG":
                                             Send(stream, message);

@@ -10,8 +10,17 @@ namespace LORRIVEX.Comms.Devices.StandIns
     public abstract class LoopbackListener : IDisposable
     {
         private readonly TcpListener _listener;
+        private int _openConnections;
 
         public int Port { get; private set; }
+
+        /// <summary>
+        /// How many connections are being served; one ends when its client closes it.
+        /// </summary>
+        public int OpenConnections
+        {
+            get { return Volatile.Read(ref _openConnections); }
+        }
 
         /// <summary>
         /// Listens on 127.0.0.1 at port, or at a free port for 0.
@@ -36,7 +45,18 @@ namespace LORRIVEX.Comms.Devices.StandIns
                 while (true)
                 {
                     TcpClient client = _listener.AcceptTcpClient();
-                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
+                    Interlocked.Increment(ref _openConnections);
+                    new Thread(() =>
+                    {
+                        try
+                        {
+                            Serve(client);
+                        }
+                        finally
+                        {
+                            Interlocked.Decrement(ref _openConnections);
+                        }
+                    }) { IsBackground = true }.Start();
                 }
             }
             catch (Exception)

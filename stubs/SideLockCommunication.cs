@@ -36,6 +36,9 @@ namespace LORRIVEX.Comms.Devices.G7.Communication
         /// <summary>What WriteConfiguration received, in order.</summary>
         public List<ConfigurationParameter> Written { get; } = new List<ConfigurationParameter>();
 
+        /// <summary>Values the side lock does not accept; writing one fails.</summary>
+        public List<object> RefusedValues { get; } = new List<object>();
+
         public Dictionary<List<int>, string> GetConfigurationGroupNames()
         {
             return _groupNames;
@@ -44,7 +47,7 @@ namespace LORRIVEX.Comms.Devices.G7.Communication
         public bool WriteConfiguration(ConfigurationParameter parameter)
         {
             Written.Add(parameter);
-            return IsConnected;
+            return IsConnected && !RefusedValues.Contains(parameter.Value);
         }
     }
 }

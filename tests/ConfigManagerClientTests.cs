@@ -8,7 +8,14 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Tests
 {
     public class ConfigManagerClientTests : IDisposable
     {
+        private const string KeySetting = "LORRIVEX_CONFIGMANAGER_KEY";
+
         private readonly ConfigManagerStandIn _plugIn = new ConfigManagerStandIn { ConfigurationXml = "<Configuration><Port>80</Port></Configuration>" };
+
+        public ConfigManagerClientTests()
+        {
+            Environment.SetEnvironmentVariable(KeySetting, _plugIn.Key);
+        }
 
         public void Dispose()
         {
@@ -39,6 +46,20 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Tests
             Assert.True(client.SetDateTime(time));
             Assert.Equal(time, _plugIn.DateTime);
             Assert.Equal(time, client.GetDateTime());
+
+            _plugIn.SendsDateTime = false;
+            Assert.Equal(DateTime.MinValue, client.GetDateTime());
+        }
+
+        [Fact]
+        public void HandshakeTakesTheKeyFromTheSetting()
+        {
+            _plugIn.Key = "another key";
+            Environment.SetEnvironmentVariable(KeySetting, "another key");
+            Assert.True(Client(_plugIn.Port).SetDateTime(new DateTime(2027, 1, 2)));
+
+            Environment.SetEnvironmentVariable(KeySetting, null);
+            Assert.False(Client(_plugIn.Port).SetDateTime(new DateTime(2027, 1, 2)));
         }
 
         [Fact]

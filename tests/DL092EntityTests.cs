@@ -49,8 +49,11 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Tests
         }
 
         [Fact]
-        public void PlansRejectBadIntervalsAndNumbers()
+        public void PlansAndCylinderRejectBadIntervalsAndNumbers()
         {
+            DLCylinder cylinder = new DLCylinder { Address = 2047 };
+            Assert.Throws<ArgumentException>(() => cylinder.Address = 2048);
+
             DLDayPlan dayPlan = new DLDayPlan();
             dayPlan.Interval1And2 = "08001200FF13001700FF";
             Assert.Throws<ArgumentOutOfRangeException>(() => dayPlan.Interval3And4 = "0800");

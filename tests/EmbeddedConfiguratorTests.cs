@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml;
 using LORRIVEX.Comms.DeviceConfiguration.Configurators;
 using LORRIVEX.Comms.DeviceConfiguration.Schema;
@@ -72,6 +73,46 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Tests
             Assert.True(configurator.SaveConfiguration(doc.OuterXml));
             Assert.True(configurator.SaveConfiguration(firstRead));
 
+            Assert.Equal(new byte[] { 0, 80 }, _device.GetValue(new byte[] { 1, 1, 1 }));
+        }
+
+        [Fact]
+        public void MalformedAddressIsSkippedAndTheRestSaved()
+        {
+            const string AddressPath = "/Configuration/_x0031_/_x0032_/_x0032_";
+            _device.AddParameter(new byte[] { 1, 2, 2 }, Embedded(1, 2, 2, 12, 4, 0, null), new byte[] { 192, 168, 1, 10 });
+            EmbeddedConfigurator configurator = Configurator<EmbeddedConfigurator>(TcpDevice(_device.Port));
+            XmlDocument doc = Load(configurator.GetConfiguration());
+            Assert.Equal("192.168.1.10", doc.SelectSingleNode(AddressPath).InnerText);
+            doc.SelectSingleNode(AddressPath).InnerText = "10.0.7";
+            doc.SelectSingleNode(PortPath).InnerText = "8080";
+
+            Assert.True(configurator.SaveConfiguration(doc.OuterXml));
+
+            Assert.Equal(new byte[] { 0x1F, 0x90 }, _device.GetValue(new byte[] { 1, 1, 1 }));
+            Assert.Equal(new byte[] { 192, 168, 1, 10 }, _device.GetValue(new byte[] { 1, 2, 2 }));
+        }
+
+        private class RefusingUnmapper : SchemaMapperBase
+        {
+            public override string UnmapDefaultSchema(string sourceXml)
+            {
+                LastError = "Die XML Konfiguration konnte nicht verarbeitet werden";
+                return sourceXml;
+            }
+        }
+
+        [Fact]
+        public void FailedUnmappingWritesNothing()
+        {
+            EmbeddedConfigurator configurator = Configurator<EmbeddedConfigurator>(TcpDevice(_device.Port));
+            XmlDocument doc = Load(configurator.GetConfiguration());
+            doc.SelectSingleNode(PortPath).InnerText = "8080";
+            configurator.SchemaMapper = new RefusingUnmapper();
+
+            Assert.False(configurator.SaveConfiguration(doc.OuterXml));
+
+            Assert.Contains("Die XML Konfiguration konnte nicht verarbeitet werden", configurator.ErrorList);
             Assert.Equal(new byte[] { 0, 80 }, _device.GetValue(new byte[] { 1, 1, 1 }));
         }
 
@@ -152,6 +193,19 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Tests
             Assert.False(configurator.SetDeviceDateTime(DateTime.Now));
             Assert.Equal(DateTime.MinValue, configurator.GetDeviceDateTime());
             Assert.False(configurator.ResetDevice());
+        }
+
+        [Fact]
+        public void UnansweredReadClosesTheConnection()
+        {
+            _device.AddReply((ushort)NTGCommands.GET_CONFIGURATION_PARAMETER, null);
+            EmbeddedConfigurator configurator = Configurator<EmbeddedConfigurator>(TcpDevice(_device.Port));
+
+            Assert.Throws<IOException>(() => configurator.GetConfiguration());
+
+            Assert.Contains("Could not read the configuration parameters from the device", configurator.ErrorList);
+            SpinWait.SpinUntil(() => _device.OpenConnections == 0, 2000);
+            Assert.Equal(0, _device.OpenConnections);
         }
     }
 }

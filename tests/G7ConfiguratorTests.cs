@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 using LORRIVEX.Comms.DeviceConfiguration.Configurators;
@@ -83,13 +84,60 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Tests
         }
 
         [Fact]
+        public void MalformedAddressIsSkippedAndARefusedWriteFailsTheSave()
+        {
+            G7Configurator configurator = Configurator();
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(configurator.GetConfiguration());
+            Field(doc, "Network/IPAddress").InnerText = "10.0.7";
+            Field(doc, "Id").InnerText = "2";
+
+            Assert.True(configurator.SaveConfiguration(doc.OuterXml));
+            Assert.Equal(new object[] { 2u }, _sideLock.Written.Select(p => p.Value));
+
+            _sideLock.RefusedValues.Add(2);
+            Field(doc, "Time/Mode").InnerText = "C";
+            Field(doc, "Id").InnerText = "3";
+
+            Assert.False(configurator.SaveConfiguration(doc.OuterXml));
+            Assert.Equal(new object[] { 2u, 2, 3u }, _sideLock.Written.Select(p => p.Value));
+        }
+
+        [Fact]
+        public void UnsetDecimalAndDigitNamedParametersAreReadAndSaved()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-AT");
+            try
+            {
+                G7Configurator configurator = Configurator();
+                configurator.ConfigurationParameters.Add(Parameter(new List<int> { 1, 1 }, 3, "1st Gate", G7ParameterType.BYTE, null));
+                configurator.ConfigurationParameters.Add(Parameter(new List<int> { 1, 1 }, 4, "Rate", G7ParameterType.DECIMAL, "1.5"));
+                XmlDocument doc = new XmlDocument();
+                doc.LoadXml(configurator.GetConfiguration());
+                Assert.Equal(string.Empty, Field(doc, "Network/_x0031_stGate").InnerText);
+                Assert.Equal("1.5", Field(doc, "Network/Rate").InnerText);
+
+                Field(doc, "Network/_x0031_stGate").InnerText = "7";
+                Field(doc, "Network/Rate").InnerText = "2.25";
+
+                Assert.True(configurator.SaveConfiguration(doc.OuterXml));
+                Assert.Equal(new object[] { (byte)7, 2.25m }, _sideLock.Written.Select(p => p.Value));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void ElementNamingNoParameterAddsAnError()
         {
             G7Configurator configurator = Configurator();
 
-            Assert.False(configurator.SaveConfiguration("<Configuration TYPE=\"GROUP\"><Unknown TYPE=\"FIELD\" ID=\"9\">1</Unknown></Configuration>"));
+            Assert.False(configurator.SaveConfiguration("<Configuration TYPE=\"GROUP\"><Unknown TYPE=\"FIELD\" ID=\"9\">1</Unknown><Id TYPE=\"FIELD\">2</Id></Configuration>"));
             Assert.Contains("FAILED to create a config parameter from xml element!", configurator.ErrorList);
-            Assert.Empty(_sideLock.Written);
+            Assert.Equal(new object[] { 2u }, _sideLock.Written.Select(p => p.Value));
         }
 
         [Fact]

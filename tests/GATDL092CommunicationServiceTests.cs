@@ -187,6 +187,26 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Tests
             CancellationTokenSource cancel = new CancellationTokenSource();
             cancel.Cancel();
             Assert.Throws<DLActionCanceled>(() => _service.ConfigureCylinder(_channel, cylinder, cancel));
+
+            cylinder.IgnoreBlackListEnabled = false;
+            for (ulong card = 1; card <= 256; card++)
+                cylinder.BlockedCards.Add(card);
+            _service.ConfigureCylinder(_channel, cylinder, new CancellationTokenSource(TimeSpan.FromSeconds(60)));
+            Assert.Equal(257, Sent(CommandCodes.AddBlacklistEntry).Count);
+        }
+
+        [Fact]
+        public void CylinderConfigurationErrorsReachTheCaller()
+        {
+            DLCylinder cylinder = Cylinder(DLOperationMode.Standalone);
+            cylinder.AssignGroup(600);
+
+            Assert.Throws<DLException>(() => _service.ConfigureCylinder(_channel, cylinder, new CancellationTokenSource()));
+            Assert.Empty(Sent(CommandCodes.InitializeCylinder));
+
+            Reply(CommandCodes.DeviceDeleteAllPerson, 2);
+            Assert.Throws<DLInvalidResponseException>(() => _service.ConfigureCylinder(_channel, Cylinder(DLOperationMode.Standalone), new CancellationTokenSource()));
+            Assert.DoesNotContain(_dongle.Received, c => c.Code == (ushort)NTGCommands.SET_CONFIGURATION_PARAMETER);
         }
 
         [Fact]
@@ -208,14 +228,18 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Tests
         public void StandaloneResultsAreParsed()
         {
             Reply(CommandCodes.DongleGetStandaloneConfigurationResult, 0, 0, 5, 3, 0xEA, 0x07, 11, 12, 4, 13, 14, 15, 0x30, 0x31, 0xAB, 0xCD);
+            Reply(CommandCodes.DongleGetStandaloneConfigurationResult, 0, 0, 6, 0, 0xEA, 0x07, 11, 12, 4, 13, 14, 16, 0x30, 0x31, 0xAB, 0xCE);
             Reply(CommandCodes.DongleGetStandaloneConfigurationResult, 1);
 
-            StandaloneConfigurationResult result = _service.GetStandaloneConfigurationResult(_channel).Single();
+            List<StandaloneConfigurationResult> results = _service.GetStandaloneConfigurationResult(_channel);
+            StandaloneConfigurationResult result = results[0];
 
             Assert.Equal(5, result.AddressOfConfiguredLock);
             Assert.Equal(3, result.ErrorCode);
             Assert.Equal(new DateTime(2026, 11, 12, 13, 14, 15), result.ConfiguredAt);
             Assert.Equal("3031ABCD", result.DownloadKey);
+            Assert.Equal(6, results[1].AddressOfConfiguredLock);
+            Assert.Equal(new[] { new byte[] { 0, 0 }, new byte[] { 0, 1 }, new byte[] { 0, 2 } }, Sent(CommandCodes.DongleGetStandaloneConfigurationResult).Select(c => c.Data));
         }
 
         [Fact]

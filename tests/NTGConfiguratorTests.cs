@@ -47,6 +47,8 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Tests
         [Fact]
         public void GroupTreeIsBuiltAndMapped()
         {
+            _device.AddParameter(NtgAddress(Time, 4), Ntg(Time, 4, 8, 19, Name, "Since"), "2026-05-04T03:02:01".Select(c => (byte)c).ToArray());
+            _device.AddParameter(NtgAddress(Time, 5), Ntg(Time, 5, 15, 0, Name | Default, "Lines", new byte[] { (byte)'x' }), "L1#L2".Select(c => (byte)c).ToArray());
             NTGConfigurator configurator = Configurator<NTGConfigurator>(TcpDevice(_device.Port));
             configurator.SchemaMapper = new SchemaMapperBase();
 
@@ -76,6 +78,10 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Tests
             Assert.Equal("A#B#C", mode.GetAttribute("VALUESLIST"));
             Assert.Equal("B", mode.InnerText);
             Assert.Equal("true", Field(doc, "Time/Level").GetAttribute("READONLY"));
+            Assert.Equal(new DateTime(2026, 5, 4, 3, 2, 1).ToString("G", DeAt), Field(doc, "Time/Since").InnerText);
+            Assert.Equal("DATETIME", Field(doc, "Time/Since").GetAttribute("DATATYPE"));
+            Assert.Equal("L1#L2", Field(doc, "Time/Lines").InnerText);
+            Assert.Equal("x", Field(doc, "Time/Lines").GetAttribute("DEFAULTVALUE"));
 
             NTGConfigurator.CompatibilityMode = true;
             doc = Load(configurator.GetConfiguration());

@@ -47,7 +47,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
         public bool SetDateTime(DateTime dateTime)
         {
             bool result = false;
-            CreateChannel();
+            if (!CreateChannel()) return result;
             try
             {
                 //attempt to open the port by creating the client instance and connecting to the socketserver 
@@ -94,7 +94,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
         public DateTime GetDateTime()
         {
             DateTime result = DateTime.MinValue;
-            CreateChannel();
+            if (!CreateChannel()) return result;
             try
             {
                 //attempt to open the port by creating the client instance and connecting to the socketserver 
@@ -108,7 +108,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                         if (ReceiveMessage() == "GETDATETIME")
                         {
                             string dateTime = ReceiveMessage();
-                            result = DateTime.Parse(dateTime, new CultureInfo("en-US"));
+                            DateTime.TryParse(dateTime, new CultureInfo("en-US"), DateTimeStyles.None, out result);
                         }
                     }
                     else
@@ -144,7 +144,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
             bool saved = false;
 
             //attempt to create the communications channel
-            CreateChannel();
+            if (!CreateChannel()) return saved;
             try
             {
                 //attempt to open the port by creating the client instance and connecting to the socketserver 
@@ -165,8 +165,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                                 {
 
                                     //now APPLYCFG to apply the configuration
-                                    SendMessage("APPLYCFG");
-                                    saved = true;
+                                    saved = SendMessage("APPLYCFG");
                                 }
                             }
                         }
@@ -206,7 +205,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
         public string GetConfiguration()
         {
             string result = String.Empty;
-            CreateChannel();
+            if (!CreateChannel()) return result;
             try
             {
                 //attempt to open the port by creating the client instance and connecting to the socketserver 
@@ -341,9 +340,9 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                     string authRequest = ReceiveMessage();
                     if (authRequest.Length > 3)
                     {
-                        //encrypt the message using the shared secret key
+                        //encrypt the message using the shared secret key, which the setting LORRIVEX_CONFIGMANAGER_KEY holds
                         string encryptedResponse = authRequest;
-                        encryptedResponse = EncryptionFunctions.EncryptUsingAES(encryptedResponse, "YOUR_SHARED_SECRET_KEY");
+                        encryptedResponse = EncryptionFunctions.EncryptUsingAES(encryptedResponse, Environment.GetEnvironmentVariable("LORRIVEX_CONFIGMANAGER_KEY"));
                         SendMessage(encryptedResponse);
                         authRequest = ReceiveMessage();
                         if (authRequest.Length > 0)
@@ -411,7 +410,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                 while (result == String.Empty && accumulatedTime < _commTimeout)
                 {
                     //on each loop check the string data
-                    stringData = Functions.GetStringFromByteArray(_incomingDataBuffer.ToArray());
+                    lock (_lockObject) stringData = Functions.GetStringFromByteArray(_incomingDataBuffer.ToArray());
                     m = _incomingMessageRegex.Match(stringData);
                     //does it match the expected format of BOC + XXXX + EOC?
                     if ((m.Success) && (m.Groups.Count >= 3))
@@ -419,7 +418,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                         result = m.Groups[2].Value;
 
                         //remove the bytes from the received buffer so they are not accidentally reused
-                        _incomingDataBuffer.RemoveRange(m.Index, m.Length);
+                        lock (_lockObject) _incomingDataBuffer.RemoveRange(m.Index, m.Length);
                         Logging.ApplicationLogger.LogDebug(String.Format("receiving: {0}", result));
                     }
                     else

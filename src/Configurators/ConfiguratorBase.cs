@@ -201,7 +201,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
 				saveSuccessfull = false;
 			}
 
-			saveSuccessfull &= SaveConfigurationXML(xmlConfiguration);
+			saveSuccessfull = saveSuccessfull && SaveConfigurationXML(xmlConfiguration);
 
 			return saveSuccessfull;
 		}

@@ -167,9 +167,14 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                 return string.Empty;
             }
 
-            ReadConfigParametersFromDevice();
-
-            _ntgClient.Close(true);
+            try
+            {
+                ReadConfigParametersFromDevice();
+            }
+            finally
+            {
+                _ntgClient.Close(true);
+            }
 
             attrib = doc.CreateAttribute("TYPE");
             attrib.Value = "GROUP";
@@ -316,7 +321,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                         if (convertedSuccessfully)
                         {
                             timeSpan = dateVal.Subtract(new DateTime(2001, 1, 1));
-                            element.InnerText = Convert.ToString((uint)timeSpan.TotalDays);
+                            element.InnerText = Convert.ToString(checked((uint)timeSpan.TotalDays));
                         }
                     }
                     catch (Exception ex)
@@ -332,7 +337,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                         if (convertedSuccessfully)
                         {
                             timeSpan = dateVal.Subtract(new DateTime(2001, 1, 1));
-                            element.InnerText = Convert.ToString((uint)timeSpan.TotalSeconds);
+                            element.InnerText = Convert.ToString(checked((uint)timeSpan.TotalSeconds));
                         }
                     }
                     catch (Exception ex)
@@ -360,6 +365,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                 case "IPADDRESS":
                     string tmp = string.Empty;
                     string[] parts = element.InnerText.Split(new char[] { '.' });
+                    if (parts.Length != 4 || !Array.TrueForAll(parts, part => byte.TryParse(part, out _))) { convertedSuccessfully = false; break; }
                     tmp += Convert.ToInt32(parts[0]).ToString("X2").PadLeft(2, '0');
                     tmp += Convert.ToInt32(parts[1]).ToString("X2").PadLeft(2, '0');
                     tmp += Convert.ToInt32(parts[2]).ToString("X2").PadLeft(2, '0');
@@ -472,8 +478,8 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                             }
                             else
                             {
-                                element.InnerText = " # ";
                                 ApplicationLogger.LogError(string.Format("could not map datatype for this parameter: {0}", element.InnerText));
+                                element.InnerText = " # ";
                             }
                         }
                         catch (Exception ex)
@@ -545,8 +551,14 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                     }
 					
                     ApplicationLogger.LogInformation("config parameters not loaded yet, loading now");
-                    ReadConfigParametersFromDevice();
-                    _ntgClient.Close(true);
+                    try
+                    {
+                        ReadConfigParametersFromDevice();
+                    }
+                    finally
+                    {
+                        _ntgClient.Close(true);
+                    }
                 }
                 
                 fieldNodes = doc.SelectNodes("/Configuration//*[@TYPE='FIELD']");
@@ -621,7 +633,11 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
 
                     if (byteArraysToSend.Count > 0)
                     {
-                        this.OpenChannel();
+                        if (!this.OpenChannel())
+                        {
+                            Errors.Add("the connection to the device could not be established");
+                            return false;
+                        }
                         storedParams = _ntgClient.SetConfiguration(byteArraysToSend);
                         _ntgClient.Close(true);
                         _configParameters = null;
@@ -769,7 +785,10 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                         ApplicationLogger.LogWarning("A NTG response could not be converted to a configuration parameter. Parameter Index: " + response.IndexOf(arr));
                     }
                 }
-                catch {}
+                catch (Exception ex)
+                {
+                    ApplicationLogger.LogError("A NTG response could not be converted to a configuration parameter. Parameter Index: " + response.IndexOf(arr), ex);
+                }
             }
 			
             return _configParameters.Count;

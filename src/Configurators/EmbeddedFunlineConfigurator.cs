@@ -81,8 +81,8 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
         }
 
         /// <summary>
-        /// Same switch-around pattern as GetConfigurationXML. Here an exception from the save is
-        /// swallowed without an Errors entry, and the result stays false.
+        /// Same switch-around pattern as GetConfigurationXML. An exception from the save is recorded
+        /// in Errors, and the result stays false.
         /// </summary>
         internal override bool SaveConfigurationXML(string xmlConfiguration)
         {
@@ -104,6 +104,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                 }
                 catch
                 {
+                    Errors.Add("Could not save the configuration.");
                 }
 
                 switch (DeviceInformation.CommunicationMode)

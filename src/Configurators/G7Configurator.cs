@@ -103,7 +103,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
 
             List<G7ConfigGroup> allGroups = null;
 
-            Stopwatch sw = new Stopwatch();
+            Stopwatch sw = Stopwatch.StartNew();
 
             // get the configuration group names
             if (_communication.IsConnected)
@@ -237,7 +237,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                 case "WORD":
                     {
                         valid = uint.TryParse(element.InnerText, out number);
-                        if (!valid || (number < 0 || number > 0x10000)) valid = false;
+                        if (!valid || (number < 0 || number > 0xFFFF)) valid = false;
                     }
                     break;
                 case "DWORD":
@@ -261,7 +261,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                             {
                                 timespan = date.Subtract(new DateTime(2001, 1, 1));
 
-                                element.InnerText = Convert.ToString((uint)timespan.TotalDays);
+                                element.InnerText = Convert.ToString(checked((uint)timespan.TotalDays));
                             }
                         }
                         catch (Exception ex)
@@ -280,7 +280,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                             {
                                 timespan = date.Subtract(new DateTime(2001, 1, 1));
 
-                                element.InnerText = Convert.ToString((uint)timespan.TotalSeconds);
+                                element.InnerText = Convert.ToString(checked((uint)timespan.TotalSeconds));
                             }
                         }
                         catch (Exception ex)
@@ -316,6 +316,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                     {
                         string val = string.Empty;
                         string[] values = element.InnerText.Split('.');
+                        if (values.Length != 4 || !Array.TrueForAll(values, part => byte.TryParse(part, out _))) { valid = false; break; }
 
                         val += Convert.ToInt32(values[0]).ToString("X2").PadLeft(2, '0');
                         val += Convert.ToInt32(values[1]).ToString("X2").PadLeft(2, '0');
@@ -466,14 +467,16 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                                     }
                                     else
                                     {
-                                        element.InnerText = " # ";
                                         ApplicationLogger.LogError(string.Format("could not map datatype for this parameter: {0}", element.InnerText));
+                                        element.InnerText = " # ";
+                                        valid = false;
                                     }
                                 }
                                 else
                                 {
-                                    element.InnerText = " # ";
                                     ApplicationLogger.LogError(string.Format("could not map datatype for this parameter: {0}", element.InnerText));
+                                    element.InnerText = " # ";
+                                    valid = false;
                                 }
 
                             }
@@ -587,6 +590,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                         if (node.NodeType == XmlNodeType.Element)
                         {
                             cfgParam = CreateConfigParameterForXmlFieldNode((XmlElement)node);
+                            if (cfgParam == null) { retVal = false; continue; }
 
                             // turn the mapped text (dates, ip addresses, value lists) back into the device's form
                             if (!UnmapDataType((XmlElement)node, cfgParam.ParamType.ToString()))
@@ -626,7 +630,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                                         ItemId = item.ItemID,
                                         Value = item.ParameterValue,
                                     };
-                                    retVal = _communication.WriteConfiguration(newParam);
+                                    retVal &= _communication.WriteConfiguration(newParam);
                                 }
                             }
                             time = sw.ElapsedMilliseconds.ToString(); 

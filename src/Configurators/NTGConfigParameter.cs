@@ -346,7 +346,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
 						if (mapped)
 						{
 							tmpTimeSpan = tmpDateTime.Subtract(new DateTime(2001, 1, 1));
-							element.InnerText = Convert.ToString((uint)(tmpTimeSpan.TotalDays));
+							element.InnerText = Convert.ToString(checked((uint)(tmpTimeSpan.TotalDays)));
 						}
 					}
 					catch (Exception ex)
@@ -398,6 +398,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
 				case "IPADDRESS":
 					StringBuilder retValue = new StringBuilder();
 					string[] ipAddress = element.InnerText.Split('.');
+					if (ipAddress.Length != 4 || !Array.TrueForAll(ipAddress, part => byte.TryParse(part, out _))) { mapped = false; break; }
 					retValue.Append(Convert.ToInt32(ipAddress[0]).ToString("X2").PadLeft(2, '0'));
 					retValue.Append(Convert.ToInt32(ipAddress[1]).ToString("X2").PadLeft(2, '0'));
 					retValue.Append(Convert.ToInt32(ipAddress[2]).ToString("X2").PadLeft(2, '0'));

@@ -350,6 +350,9 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                         if (p.ParamType == NTGConfigurationDataType.LINE_LIST)
                         {
                             buffer = new byte[1];
+                            Array.Copy(data, cursor, buffer, 0, 1);
+                            p.DefaultValue = buffer;
+                            cursor += 1;
                         }
                         else if (p.ParamType != NTGConfigurationDataType.LIST)
                         {
@@ -745,10 +748,10 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                             }
                             else
                             {
-                                // Otherwise the text is replaced by " # " and an error is logged,
+                                // Otherwise an error is logged and the text is replaced by " # ",
                                 // but the method still returns true.
-                                element.InnerText = " # ";
                                 ApplicationLogger.LogError(string.Format("could not map datatype for this parameter: {0}", element.InnerText));
+                                element.InnerText = " # ";
                             }
 
                         }
@@ -852,7 +855,6 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                     break;
 
                 case NTGConfigurationDataType.DWORD:
-                case NTGConfigurationDataType.UTCTIME:
                 case NTGConfigurationDataType.DAYS_SINCE:
                     // Four bytes, handled the same way, so {0, 0, 0, 10} gives "10"; a DAYS_SINCE
                     // count is later added to the base date by MapDataType.
@@ -913,6 +915,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
 
                 case NTGConfigurationDataType.PRINT_STR:
                 case NTGConfigurationDataType.NUMBER_STRING:
+                case NTGConfigurationDataType.UTCTIME:
                     conversion = Encoding.UTF8.GetString(value);
                     // NUL characters are removed wherever they appear, not just at the end.
                     conversion = conversion.Replace("\0", "");

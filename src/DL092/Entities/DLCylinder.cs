@@ -127,7 +127,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.DL092.Entities
             set
             {
                 this._changeVersionHotelMode = value;
-                this.OnPropertyChanged("DeleteVersionHotelMode");
+                this.OnPropertyChanged("ChangeVersionHotelMode");
             }
         }
 
@@ -272,7 +272,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.DL092.Entities
         public virtual bool IgnoreBlackListEnabled
         {
             get { return this._ignoreBlackListEnabled; }
-            set { this._ignoreBlackListEnabled = value; this.OnPropertyChanged("UseBlackListEnabled"); }
+            set { this._ignoreBlackListEnabled = value; this.OnPropertyChanged("IgnoreBlackListEnabled"); }
         }
 
         [Browsable(true)]
@@ -294,7 +294,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.DL092.Entities
             get { return this._address; }
             set
             {
-                if (value < 1 || value > 4095) { throw new ArgumentException("The address must be in a range of 1 to 4095, including the given boundaries."); }
+                if (value < 1 || value > 2047) { throw new ArgumentException("The address must be in a range of 1 to 2047, including the given boundaries."); }
                 this._address = value;
                 this.OnPropertyChanged("Address");
             }

@@ -140,7 +140,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.DL092.Entities
 
         private void ValidateDayPlanInterval(String interval)
         {
-            if (!Regex.Match( interval.ToUpper(), "[0-9]{8}[0-9A-F]{2}[0-9]{8}[0-9A-F]{2}").Success)
+            if (!Regex.Match( interval.ToUpper(), "^[0-9]{8}[0-9A-F]{2}[0-9]{8}[0-9A-F]{2}$").Success)
                 throw new ArgumentOutOfRangeException("The dayplan interval must match the format specified in the commanets.");
         }
 

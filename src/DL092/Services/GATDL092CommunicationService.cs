@@ -876,7 +876,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.DL092.Services
                         if (!client.SetConfigurationParameter(param.GID[0], param.GID[1], param.ItemID, param.ParamType, param.Value))
                         {
                             ApplicationLogger.LogError(string.Format("Setting Parameter Failed. Error: [{0}]", client.LastError != null ? client.LastError.Description : string.Empty));
-                            if(client.LastError.Code != 130 && client.LastError.Code != 131)
+                            if(client.LastError == null || (client.LastError.Code != 130 && client.LastError.Code != 131))
                                 throw new DLInvalidResponseException(string.Format("Received an invalid response for a command to set a configuration parameter.\r\n{0}", client.LastError.Description));
                         }
                         else
@@ -927,7 +927,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.DL092.Services
 
                     if (!cylinder.IgnoreBlackListEnabled)
                     {
-                        for (byte i = 0; i < cylinder.BlockedCards.Count; i++)
+                        for (int i = 0; i < cylinder.BlockedCards.Count; i++)
                         {
                             if (client.AddBlacklistEntry(cylinder.BlockedCards[i]))
                             {
@@ -968,6 +968,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.DL092.Services
             catch (Exception exc)
             {
                 ApplicationLogger.LogError("An error occurred loading the configuration", exc);
+                throw new DLException("An error occurred loading the configuration: " + exc.Message);
             }
         }
 
@@ -995,6 +996,10 @@ namespace LORRIVEX.Comms.DeviceConfiguration.DL092.Services
                         }
                     }
                 }
+            }
+            catch (DLException)
+            {
+                throw;
             }
             catch (Exception exc)
             {
@@ -1035,7 +1040,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.DL092.Services
                 {
                     command = new NTGCommand();
                     command.Code = (ushort)CommandCodes.DongleGetStandaloneConfigurationResult;
-                    command.Data = new byte[2];
+                    command.Data = new byte[] { (byte)(results.Count >> 8), (byte)results.Count };
 
                     response = client.SendCommand(command, true);
 
