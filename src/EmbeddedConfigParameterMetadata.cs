@@ -273,11 +273,11 @@ namespace LORRIVEX.Comms.DeviceConfiguration
                         }
                         else
                         {
-                            int dfaultValBytes = data.Length - param.DataBytes - pointer;
-                            valueBuff = new byte[dfaultValBytes];
-                            Array.Copy(data, pointer, valueBuff, 0, dfaultValBytes);
+                            int defaultValueBytes = data.Length - param.DataBytes - pointer;
+                            valueBuff = new byte[defaultValueBytes];
+                            Array.Copy(data, pointer, valueBuff, 0, defaultValueBytes);
                             param.DefaultValue = valueBuff;
-                            pointer += dfaultValBytes;
+                            pointer += defaultValueBytes;
                         }
                     }
 

@@ -326,7 +326,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
             
         }
 
-        #endregion DataReceived
+        #endregion CommsChannelDataReceived
         #region Authenticate
 
         private bool Authenticate()

@@ -24,7 +24,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
         private Regex _numberStringRegex;
         private NTGClient _ntgClient;
         private CultureInfo _deviceCultureInfo = CultureInfo.GetCultureInfo("de-AT");
-        private CultureInfo _applicationeCultureInfo = CultureInfo.GetCultureInfo("de-AT");
+        private CultureInfo _applicationCultureInfo = CultureInfo.GetCultureInfo("de-AT");
 
         public EmbeddedConfigurator (Device deviceInformation) : base(deviceInformation) 
         {
@@ -308,7 +308,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                         convertedSuccessfully = false;
                     break;
                 case "UTCTIME":
-                    convertedSuccessfully = DateTime.TryParse(element.InnerText, _applicationeCultureInfo, System.Globalization.DateTimeStyles.None, out dateVal);
+                    convertedSuccessfully = DateTime.TryParse(element.InnerText, _applicationCultureInfo, System.Globalization.DateTimeStyles.None, out dateVal);
                     if (convertedSuccessfully)
                     {
                         element.InnerText = dateVal.ToString("s", _deviceCultureInfo);
@@ -317,7 +317,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                 case "DAYS_SINCE":
                     try
                     {
-                        convertedSuccessfully = DateTime.TryParse(element.InnerText, _applicationeCultureInfo, System.Globalization.DateTimeStyles.None, out dateVal);
+                        convertedSuccessfully = DateTime.TryParse(element.InnerText, _applicationCultureInfo, System.Globalization.DateTimeStyles.None, out dateVal);
                         if (convertedSuccessfully)
                         {
                             timeSpan = dateVal.Subtract(new DateTime(2001, 1, 1));
@@ -333,7 +333,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                 case "SECONDS_SINCE":
                     try
                     {
-                        convertedSuccessfully = DateTime.TryParse(element.InnerText, _applicationeCultureInfo, System.Globalization.DateTimeStyles.None, out dateVal);
+                        convertedSuccessfully = DateTime.TryParse(element.InnerText, _applicationCultureInfo, System.Globalization.DateTimeStyles.None, out dateVal);
                         if (convertedSuccessfully)
                         {
                             timeSpan = dateVal.Subtract(new DateTime(2001, 1, 1));
@@ -422,12 +422,12 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                         {
                             element.Attributes["DATATYPE"].Value = "DATETIME";
                             dtBaseTime = DateTime.Parse(element.InnerText, _deviceCultureInfo);
-                            element.InnerText = dtBaseTime.ToString("G", _applicationeCultureInfo);
+                            element.InnerText = dtBaseTime.ToString("G", _applicationCultureInfo);
                         }
                         catch (Exception ex)
                         {
                             ApplicationLogger.LogError("could not map datatype for this parameter", ex);
-                            element.InnerText = DateTime.Now.ToString("G", _applicationeCultureInfo);
+                            element.InnerText = DateTime.Now.ToString("G", _applicationCultureInfo);
                             convertedSuccessfully = false;
                         }
                         break;
@@ -436,15 +436,15 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                         {
                             dtBaseTime = new DateTime(2001, 1, 1);
                             dtBaseTime = dtBaseTime.AddDays(Int32.Parse(element.InnerText));
-                            element.InnerText = dtBaseTime.ToString("G", _applicationeCultureInfo);
+                            element.InnerText = dtBaseTime.ToString("G", _applicationCultureInfo);
                             this.CreateAttributeIfNotExists(element, "MINVALUE");
-                            element.Attributes["MINVALUE"].Value = new DateTime(2001, 1, 1).ToString("G", _applicationeCultureInfo);
+                            element.Attributes["MINVALUE"].Value = new DateTime(2001, 1, 1).ToString("G", _applicationCultureInfo);
                             element.Attributes["DATATYPE"].Value = "DATETIME";
                         }
                         catch (Exception ex)
                         {
                             ApplicationLogger.LogError("could not map datatype for this parameter", ex);
-                            element.InnerText = DateTime.Now.ToString("G", _applicationeCultureInfo);
+                            element.InnerText = DateTime.Now.ToString("G", _applicationCultureInfo);
                             convertedSuccessfully = false;
                         }
                         break;
@@ -453,15 +453,15 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                         {
                             dtBaseTime = new DateTime(2001, 1, 1);
                             dtBaseTime = dtBaseTime.AddSeconds(Int32.Parse(element.InnerText));
-                            element.InnerText = dtBaseTime.ToString("G", _applicationeCultureInfo);
+                            element.InnerText = dtBaseTime.ToString("G", _applicationCultureInfo);
                             this.CreateAttributeIfNotExists(element, "MINVALUE");
-                            element.Attributes["MINVALUE"].Value = new DateTime(2001, 1, 1).ToString("T", _applicationeCultureInfo);
+                            element.Attributes["MINVALUE"].Value = new DateTime(2001, 1, 1).ToString("T", _applicationCultureInfo);
                             element.Attributes["DATATYPE"].Value = "TIME";
                         }
                         catch (Exception ex)
                         {
                             ApplicationLogger.LogError("could not map datatype for this parameter", ex);
-                            element.InnerText = DateTime.Now.ToString("G", _applicationeCultureInfo);
+                            element.InnerText = DateTime.Now.ToString("G", _applicationCultureInfo);
                             convertedSuccessfully = false;
                         }
                         break;

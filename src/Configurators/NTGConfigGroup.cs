@@ -98,7 +98,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
             return group;
         }
         #endregion
-        #region Toher NTGConfigGroup Methods
+        #region Other NTGConfigGroup Methods
         /// <summary>
         /// Method to add a config group/subgroup one level deeper
         /// </summary>

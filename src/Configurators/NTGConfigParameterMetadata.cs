@@ -368,11 +368,11 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                             // For LIST, DataBytes is 0, so the default takes every remaining byte.
                             // For example, with 20 bytes left it takes all 20, and the value
                             // section below is read as an empty array.
-                            var vale = data.Length - p.DataBytes - cursor;
-                            buffer = new byte[vale];
-                            Array.Copy(data, cursor, buffer, 0, vale);
+                            var defaultLength = data.Length - p.DataBytes - cursor;
+                            buffer = new byte[defaultLength];
+                            Array.Copy(data, cursor, buffer, 0, defaultLength);
                             p.DefaultValue = buffer;
-                            cursor += vale;
+                            cursor += defaultLength;
                         }
                     }
 
@@ -426,21 +426,21 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
 
             // The element name comes from the parsed name, which CreateFromByteArray already
             // passed through XmlConvert.EncodeName.
-            var x = owner.CreateElement(Name.Trim(new char[] { '\0' }));
+            var newElement = owner.CreateElement(Name.Trim(new char[] { '\0' }));
 
             var attrib = owner.CreateAttribute("ID");
             // EncodeName escapes a leading digit, so item 12 is written as _x0031_2; readers of ID
             // must decode it.
             attrib.Value = XmlConvert.EncodeName(ItemID.ToString());
-            x.Attributes.Append(attrib);
+            newElement.Attributes.Append(attrib);
 
             attrib = owner.CreateAttribute("TYPE");
             attrib.Value = "FIELD";
-            x.Attributes.Append(attrib);
+            newElement.Attributes.Append(attrib);
 
             attrib = owner.CreateAttribute("HELPID");
             attrib.Value = _helpId.ToString();
-            x.Attributes.Append(attrib);
+            newElement.Attributes.Append(attrib);
 
             // The attribute is added even when empty, so MapDataType can test for an empty value
             // and fill in a type default.
@@ -462,7 +462,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
             }
             else
                 attrib.Value = string.Empty;
-            x.Attributes.Append(attrib);
+            newElement.Attributes.Append(attrib);
 
             attrib = owner.CreateAttribute(_maxValueAttribute);
             if (IsMaxValueSet)
@@ -480,7 +480,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
             }
             else
                 attrib.Value = string.Empty;
-            x.Attributes.Append(attrib);
+            newElement.Attributes.Append(attrib);
 
             attrib = owner.CreateAttribute("DEFAULTVALUE");
             // The default is converted with the same rules as the value, including for text types.
@@ -488,18 +488,18 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                 attrib.Value = ConvertValueToString(_defaultValue, ParamType, conversionCulture, false);
             else
                 attrib.Value = string.Empty;
-            x.Attributes.Append(attrib);
+            newElement.Attributes.Append(attrib);
 
             attrib = owner.CreateAttribute("DATATYPE");
             // The enum name, for example DAYS_SINCE, is the key MapDataType switches on.
             attrib.Value = ParamType.ToString();
-            x.Attributes.Append(attrib);
+            newElement.Attributes.Append(attrib);
 
             if (IsReadOnly)
             {
                 attrib = owner.CreateAttribute("READONLY");
                 attrib.Value = "true";
-                x.Attributes.Append(attrib);
+                newElement.Attributes.Append(attrib);
             }
 
             // SECURITY is copied from NTGConfigurator's static settings, so every parameter gets
@@ -508,22 +508,22 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
             {
                 attrib = owner.CreateAttribute("SECURITY");
                 attrib.Value = NTGConfigurator.TotalSecurity;
-                x.Attributes.Append(attrib);
+                newElement.Attributes.Append(attrib);
             }
 
             // copy the value of the default state if not set
             if (ParameterNotSetYet && IsDefaultValueSet)
-                x.InnerText = ConvertValueToString(DefaultValue, ParamType, conversionCulture, false);
+                newElement.InnerText = ConvertValueToString(DefaultValue, ParamType, conversionCulture, false);
             else
-                x.InnerText = ConvertValueToString(Value, ParamType, conversionCulture, false);
+                newElement.InnerText = ConvertValueToString(Value, ParamType, conversionCulture, false);
 
             // Runs last because it rewrites the text and limits just written, for example turning
             // a day count into a formatted date.
-            MapDataType(x);
+            MapDataType(newElement);
             if (element == null)
-                owner.AppendChild(x);
+                owner.AppendChild(newElement);
             else
-                element.AppendChild(x);
+                element.AppendChild(newElement);
 
             return owner;
         }
@@ -578,11 +578,11 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
         {
             XmlAttribute attrib;
             DateTime tempDate;
-            bool x = false;
+            bool mapped = false;
 
             if (element.HasAttribute("DATATYPE"))
             {
-                x = true;
+                mapped = true;
                 attrib = element.Attributes["DATATYPE"];
                 ApplicationLogger.LogDebug(string.Format("mapping parameter to datatype: {0}", attrib.Value));
 
@@ -645,7 +645,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                         {
                             ApplicationLogger.LogError("could not map datatype for this parameter", exn);
                             element.InnerText = DateTime.Now.ToString("G", NTGConfigurator.DeviceCulture);
-                            x = false;
+                            mapped = false;
                         }
                         break;
 
@@ -688,7 +688,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                         {
                             ApplicationLogger.LogError("could not map datatype for this parameter", exn);
                             element.InnerText = DateTime.Now.ToString("G", NTGConfigurator.DeviceCulture);
-                            x = false;
+                            mapped = false;
                         }
                         break;
                     case "SECONDS_SINCE":
@@ -710,13 +710,13 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                             }
                             else
                             {
-                                int minDays = Convert.ToInt32(element.Attributes[_minValueAttribute].Value);
-                                element.Attributes[_minValueAttribute].Value = new DateTime(2001, 1, 1).AddSeconds(minDays).ToString("G", NTGConfigurator.DeviceCulture);
+                                int minSeconds = Convert.ToInt32(element.Attributes[_minValueAttribute].Value);
+                                element.Attributes[_minValueAttribute].Value = new DateTime(2001, 1, 1).AddSeconds(minSeconds).ToString("G", NTGConfigurator.DeviceCulture);
                             }
                             if (!string.IsNullOrEmpty(element.Attributes[_maxValueAttribute].Value))
                             {
-                                int maxDays = Convert.ToInt32(element.Attributes[_maxValueAttribute].Value);
-                                element.Attributes[_maxValueAttribute].Value = new DateTime(2001, 1, 1).AddSeconds(maxDays).ToString("G", NTGConfigurator.DeviceCulture);
+                                int maxSeconds = Convert.ToInt32(element.Attributes[_maxValueAttribute].Value);
+                                element.Attributes[_maxValueAttribute].Value = new DateTime(2001, 1, 1).AddSeconds(maxSeconds).ToString("G", NTGConfigurator.DeviceCulture);
                             }
 
                             // As with DAYS_SINCE, a failure leaves DATATYPE as SECONDS_SINCE.
@@ -727,7 +727,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                         {
                             ApplicationLogger.LogError("could not map datatype for this parameter", exn);
                             element.InnerText = DateTime.Now.ToString("G", NTGConfigurator.DeviceCulture);
-                            x = false;
+                            mapped = false;
                         }
                         break;
                     case "LIST":
@@ -758,7 +758,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                         catch (Exception exn)
                         {
                             ApplicationLogger.LogError("could not map datatype for this parameter", exn);
-                            x = false;
+                            mapped = false;
                         }
                         break;
                     case "REGEXPRESSION":
@@ -769,7 +769,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                         catch (Exception exn)
                         {
                             ApplicationLogger.LogError("could not map datatype for this parameter", exn);
-                            x = false;
+                            mapped = false;
                         }
                         break;
                     case "IPADDRESS":
@@ -788,7 +788,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                         catch (Exception exn)
                         {
                             ApplicationLogger.LogError("could not map datatype for this parameter", exn);
-                            x = false;
+                            mapped = false;
                         }
                         // Set outside the try, so DATATYPE is IPADDRESS even when the conversion
                         // fails.
@@ -816,7 +816,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
 
             }
 
-            return x;
+            return mapped;
         }
 
         /// <summary>

@@ -13,7 +13,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.DL092.Entities
         #region --== FIELDS ==--
 
         private byte _planNumber;
-        private string _dayPlanNubmers;
+        private string _dayPlanNumbers;
 
         #endregion
 
@@ -32,7 +32,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.DL092.Entities
         {
             get
             {
-                return _dayPlanNubmers;
+                return _dayPlanNumbers;
             }
             set
             {
@@ -40,7 +40,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.DL092.Entities
                     throw new ArgumentOutOfRangeException("The dayplan numbers must be exactly 24 digits long");
                 if (!Regex.Match(value, "[0-9]{24}").Success)
                     throw new ArgumentOutOfRangeException("The dayplan numbers must be in a valid range from 00 to 99 (leading zeros) and be provided for all 12 day types");
-                _dayPlanNubmers = value;
+                _dayPlanNumbers = value;
                 OnPropertyChanged("DayPlanNumbers");
             }
         }

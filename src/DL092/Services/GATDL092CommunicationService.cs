@@ -130,7 +130,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.DL092.Services
 
             List<KeyValuePair<int, string>> list = new List<KeyValuePair<int, string>>();
 
-            int linecnt = 0;
+            int lockAddress = 0;
             byte[] addr;
             short count = 0;
             byte[] cnt;
@@ -189,31 +189,31 @@ namespace LORRIVEX.Comms.DeviceConfiguration.DL092.Services
                         addr = new byte[2];
                         Array.Copy(response.Data, 1, addr, 0, 2);
                         Array.Reverse(addr);
-                        linecnt = BitConverter.ToInt16(addr, 0);
+                        lockAddress = BitConverter.ToInt16(addr, 0);
 
                         // Check Result of Update via Result Code
                         switch (response.Data[3])
                         {
                             case 0:
-                                list.Add(new KeyValuePair<int, string>(linecnt, ""));
+                                list.Add(new KeyValuePair<int, string>(lockAddress, ""));
                                 break;
                             case 128:
-                                list.Add(new KeyValuePair<int, string>(linecnt, "Wrong block was sent to device."));
+                                list.Add(new KeyValuePair<int, string>(lockAddress, "Wrong block was sent to device."));
                                 break;
                             case 129:
-                                list.Add(new KeyValuePair<int, string>(linecnt, "Write to flash failed."));
+                                list.Add(new KeyValuePair<int, string>(lockAddress, "Write to flash failed."));
                                 break;
                             case 130:
-                                list.Add(new KeyValuePair<int, string>(linecnt, "There was an CRC error. Check if update file is not corrupted."));
+                                list.Add(new KeyValuePair<int, string>(lockAddress, "There was an CRC error. Check if update file is not corrupted."));
                                 break;
                             case 131:
-                                list.Add(new KeyValuePair<int, string>(linecnt, "Tried to load Firmware update to the wrong door lock."));
+                                list.Add(new KeyValuePair<int, string>(lockAddress, "Tried to load Firmware update to the wrong door lock."));
                                 break;
                             case 132:
-                                list.Add(new KeyValuePair<int, string>(linecnt, "Invalid mode."));
+                                list.Add(new KeyValuePair<int, string>(lockAddress, "Invalid mode."));
                                 break;
                             default:
-                                list.Add(new KeyValuePair<int, string>(linecnt, "Received an unknown error code."));
+                                list.Add(new KeyValuePair<int, string>(lockAddress, "Received an unknown error code."));
                                 break;
                         }
                     }
@@ -293,14 +293,14 @@ namespace LORRIVEX.Comms.DeviceConfiguration.DL092.Services
                 command = new NTGCommand();
                 command.Code = (ushort)CommandCodes.DongleLoadAddresses;
 
-                byte[] srcData = BitConverter.GetBytes(serialNumber);
-                Array.Reverse(srcData);
-                byte[] srcReversed = BitConverter.GetBytes((ushort)address);
-                Array.Reverse(srcReversed);
+                byte[] serialNumberBytes = BitConverter.GetBytes(serialNumber);
+                Array.Reverse(serialNumberBytes);
+                byte[] addressBytes = BitConverter.GetBytes((ushort)address);
+                Array.Reverse(addressBytes);
 
                 command.Data = new byte[6];
-                Array.Copy(srcData, command.Data, 4);
-                Array.Copy(srcReversed, 0, command.Data, 4, 2);
+                Array.Copy(serialNumberBytes, command.Data, 4);
+                Array.Copy(addressBytes, 0, command.Data, 4, 2);
 
                 response = client.SendCommand(command, true);
 
@@ -1393,7 +1393,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.DL092.Services
 
             // Max. data blockzise is 32 bytes
             int blockSize = 32;
-            int returnData = 0;
+            int blockLength = 0;
             int numberOfChunks = (int)Math.Ceiling((double)firmware.Length / blockSize);
 
             using (NTGClient client = new NTGClient(communicationChannel))
@@ -1405,9 +1405,9 @@ namespace LORRIVEX.Comms.DeviceConfiguration.DL092.Services
 
                 while ((i * blockSize) < firmware.Length)
                 {
-                    returnData = Math.Min(blockSize, firmware.Length - (i * blockSize));
-                    dataBlock = new byte[returnData];
-                    Array.Copy(firmware, (i * blockSize), dataBlock, 0, returnData);
+                    blockLength = Math.Min(blockSize, firmware.Length - (i * blockSize));
+                    dataBlock = new byte[blockLength];
+                    Array.Copy(firmware, (i * blockSize), dataBlock, 0, blockLength);
 
                     if (!client.LoadFirmwareBlock((ushort)(i + 2), dataBlock, CommandCodes.LoadFirmwareBlock))
                     {
