@@ -183,9 +183,8 @@ namespace LORRIVEX.Comms.DeviceConfiguration
         {
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
-            EmbeddedConfigParameter param = new EmbeddedConfigParameter();
             doc.LoadXml(xmlString);
-            XmlNode rootNode = doc.SelectSingleNode("/gid");
+            doc.SelectSingleNode("/gid");
 
             return null;
         }

@@ -308,8 +308,6 @@ namespace LORRIVEX.Comms.DeviceConfiguration
         {
             XmlDocument cfgXml = new XmlDocument();
 
-            G7ConfigParameter newParameter = new G7ConfigParameter();
-
             cfgXml.LoadXml(xmlString);
             cfgXml.SelectSingleNode("/gid");
 

@@ -230,9 +230,8 @@ namespace LORRIVEX.Comms.DeviceConfiguration
 				//name the node as the parameter name
 				newElement = outputDoc.CreateElement(XmlConvert.EncodeName(modifiedName));
 			}
-			catch(Exception ex)
+			catch(Exception)
 			{
-				string s = ex.Message;
 			}
 
 			// attach ID

@@ -305,7 +305,6 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
         private void _commsChannel_DataReceived(object Sender)
         {
             byte[] newData = null;
-            List<byte> data = new List<byte>();
             try
             {
                 if (_commsChannel.BytesToRead > 0)

@@ -235,9 +235,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
 
 			ApplicationLogger.LogInformation("reset device requested");
 
-			bool successful = Reset();
-
-			return successful;
+			return Reset();
 		}
 		#endregion
 	}

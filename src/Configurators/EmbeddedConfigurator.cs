@@ -71,7 +71,6 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
         internal override DateTime GetDateTime ()
         {
             NTGCommand cmd;
-            List<byte> response;
             DateTime retVal = DateTime.MinValue;
 
             if (!OpenChannel())
@@ -79,8 +78,6 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                 Errors.Add ("The connection to the device could not be opened");
                 return retVal;
             }
-
-            response = new List<byte>();
 
             cmd = new NTGCommand();
             cmd.Code = (ushort)NTGCommands.GET_DATETIME;

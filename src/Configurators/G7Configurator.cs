@@ -95,8 +95,6 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
 
             XmlDocument configDoc = new XmlDocument();
 
-            Regex r = new Regex(",]");
-
             List<List<int>> gIdsList = _configParameters.Select(x => x.GID).ToList();
             // create UNIQUE list of GIDs
             List<List<int>> uniqueGIDs = G7Comparer.GetUniques<int>(gIdsList);
@@ -552,10 +550,6 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
             XmlDocument configDoc;
             G7ConfigParameterMetadata cfgParam = null;
             List<G7ConfigParameterMetadata> cfgParams = new List<G7ConfigParameterMetadata>();
-            List<G7ConfigParameterMetadata> cfgParamsToSave = new List<G7ConfigParameterMetadata>();
-
-            Stopwatch sw = new Stopwatch();
-            string time = "";
 
             try
             {
@@ -619,7 +613,6 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                             _configurationToSave = new List<ConfigurationParameter>();
 
                             #region serialize parameters back to device
-                            sw.Start();
                             foreach (var item in cfgParams)
                             {
                                 if (!item.ReadOnly)
@@ -633,7 +626,6 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                                     retVal &= _communication.WriteConfiguration(newParam);
                                 }
                             }
-                            time = sw.ElapsedMilliseconds.ToString(); 
                             #endregion
                         }
                         else
@@ -648,8 +640,6 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                 ApplicationLogger.LogError("error saving configuration to the embedded device", e);
                 retVal = false;
             }
-
-            time = sw.ElapsedMilliseconds.ToString();
 
             return retVal;
         }
@@ -666,7 +656,6 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
         private G7ConfigParameterMetadata CreateConfigParameterForXmlFieldNode(XmlElement element)
         {
             G7ConfigParameterMetadata param = new G7ConfigParameterMetadata();
-            XmlNode element2 = element;
 
             bool isOk = false;
 
@@ -708,8 +697,6 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
             retVal = null;
             G7ConfigParameterMetadata newObject = null;
 
-            bool isPostionFix = false;
-
             try
             {
                 // spaces don't count
@@ -750,7 +737,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
             }
 
             retVal = null;
-            return isPostionFix;
+            return false;
         }
 
         /// <summary>

@@ -89,7 +89,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Schema
         {
             XmlDocument sourceXmlDocument = null;
             XmlDocument schemaXmlDocument = null;
-            XmlNode sourceNode, schemaNode;
+            XmlNode schemaNode;
             XmlNodeList sourceNodeList;
             string path = null;
 

@@ -315,8 +315,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.TimeSynchronizer
                                 ntg50Device.CommunicationOptions.Add(tcpOption);
 
                                 Configurators.NTGConfigurator ntg50configurator = new LORRIVEX.Comms.DeviceConfiguration.Configurators.NTGConfigurator(ntg50Device);
-                                DateTime timeNow = currentTime;
-                                bool status = ntg50configurator.SetDeviceDateTime(timeNow);
+                                ntg50configurator.SetDeviceDateTime(currentTime);
                             }
                             catch (Exception e)
                             {

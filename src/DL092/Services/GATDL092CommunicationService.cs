@@ -683,7 +683,6 @@ namespace LORRIVEX.Comms.DeviceConfiguration.DL092.Services
         {
             NTGCommand command, response;
 
-            List<byte> data = new List<byte>();
             NTGClient client = null;
 
             try
@@ -1018,8 +1017,6 @@ namespace LORRIVEX.Comms.DeviceConfiguration.DL092.Services
             List<StandaloneConfigurationResult> results = new List<StandaloneConfigurationResult>();
             NTGCommand command, response;
 
-            List<byte> data = new List<byte>();
-
             bool continueRead = true;
 
             byte[] valueArr;
@@ -1107,7 +1104,6 @@ namespace LORRIVEX.Comms.DeviceConfiguration.DL092.Services
         {
             NTGCommand command, response;
 
-            List<byte> data = new List<byte>();
             NTGClient client = null;
 
             try
