@@ -157,7 +157,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration
                 case ParameterType.DWORD:
                 case ParameterType.DAYS_SINCE:
                 case ParameterType.SECONDS_SINCE:
-                    dwValue = (uint)(value[3] + (value[2] * 0x100u) + (value[1] * 0x10000u) + (value[0] * 0x1000000u));
+                    dwValue = value[3] + (value[2] * 0x100u) + (value[1] * 0x10000u) + (value[0] * 0x1000000u);
                     outValue = dwValue.ToString();
                     break;
                 case ParameterType.BOOLEAN:

@@ -197,11 +197,11 @@ namespace LORRIVEX.Comms.DeviceConfiguration
                     // false; "FALSE" or "0" give true.
                     if (value == "False" || (value == "false"))
                     {
-                        returnValue = (bool)false;
+                        returnValue = false;
                     }
                     else
                     {
-                        returnValue = (bool)true;
+                        returnValue = true;
                     }
                     break;
                 case G7ParameterType.HEX_STRING:
@@ -262,11 +262,11 @@ namespace LORRIVEX.Comms.DeviceConfiguration
                 case G7ParameterType.BOOLEAN:
                     if (value == "False" || (value == "false"))
                     {
-                        returnValue = (bool)false;
+                        returnValue = false;
                     }
                     else
                     {
-                        returnValue = (bool)true;
+                        returnValue = true;
                     }
                     break;
                 case G7ParameterType.HEX_STRING:

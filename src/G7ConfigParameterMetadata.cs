@@ -297,7 +297,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration
 			attrib = outputDoc.CreateAttribute("DEFAULTVALUE");
 			if(this.IsDefaultValueSet)
 			{
-				attrib.Value = (string)G7ConfigParameterMetadata.ConvertValueToString(this.DefaultValue, this.ParamType, this.ValueList);				
+				attrib.Value = G7ConfigParameterMetadata.ConvertValueToString(this.DefaultValue, this.ParamType, this.ValueList);				
 			}
 			else
 			{
@@ -319,16 +319,16 @@ namespace LORRIVEX.Comms.DeviceConfiguration
             }
 			if (this.ParameterNotSetYet && this.IsDefaultValueSet)
 			{
-				newElement.InnerText = (string)G7ConfigParameterMetadata.ConvertValueToString(this.DefaultValue, this.ParamType, this.ValueList);
+				newElement.InnerText = G7ConfigParameterMetadata.ConvertValueToString(this.DefaultValue, this.ParamType, this.ValueList);
 			}
 			else if (this.ValueList.Count  > 0)
 			{
 				//this will be in the format of value # list
-				newElement.InnerText = (string)G7ConfigParameterMetadata.ConvertValueToString(this.ParameterValue, this.ParamType, this.ValueList);
+				newElement.InnerText = G7ConfigParameterMetadata.ConvertValueToString(this.ParameterValue, this.ParamType, this.ValueList);
 			}
 			else
 			{
-				newElement.InnerText = (string)G7ConfigParameterMetadata.ConvertValueToString(this.ParameterValue, this.ParamType, this.ValueList);
+				newElement.InnerText = G7ConfigParameterMetadata.ConvertValueToString(this.ParameterValue, this.ParamType, this.ValueList);
 			}
 			
 			MapDataType(newElement);	// this function fixes the attributes based on the datatype			

@@ -52,7 +52,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
 
             if (cmd != null)
             {
-                if (cmd.Data[0] == (byte)0)
+                if (cmd.Data[0] == 0)
                     return true;
                 else
                 {
@@ -89,7 +89,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
 
             if (cmd != null)
             {
-                if (cmd.Data != null && (byte)cmd.Data[0] == (byte)0)
+                if (cmd.Data != null && cmd.Data[0] == 0)
                 {
                     retVal = retVal.AddYears(BitConverter.ToInt16(cmd.Data, 1) - 1);
                     retVal = retVal.AddMonths(cmd.Data[3] - 1);
@@ -141,7 +141,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
 
             if (cmd != null)
             {
-                if (cmd.Data != null && (byte)cmd.Data[0] == (byte)0)
+                if (cmd.Data != null && cmd.Data[0] == 0)
                     return true;
                 else
                     Errors.Add ("An unknown error occured while setting the device date");

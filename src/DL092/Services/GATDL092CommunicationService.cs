@@ -848,7 +848,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.DL092.Services
 
                 using (NTGClient client = new NTGClient(communicationChannel))
                 {
-                    client.DeviceAddress = (UInt32)cylinder.Address;
+                    client.DeviceAddress = cylinder.Address;
                     client.Open();
                     client.CommunicationTimeOut = 20000;
                     OnLoadingProgressChanged(new LoadingProgressChangedEventArgs()
