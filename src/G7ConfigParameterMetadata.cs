@@ -48,7 +48,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration
 		{
 			get
 			{
-				if (this.MaxValue == 65535 || this.MaxValue == 0)
+				if (this.MaxValue == UInt16.MaxValue || this.MaxValue == 0)
 					return false;
 				else
 					return true;

@@ -291,12 +291,12 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
             {
                 case "BYTE":
                     convertedSuccessfully = uint.TryParse(element.InnerText, out intVal);
-                    if (!(convertedSuccessfully && intVal >= 0) || intVal > 255)
+                    if (!(convertedSuccessfully && intVal >= 0) || intVal > Byte.MaxValue)
                         convertedSuccessfully = false;
                     break;
                 case "WORD":
                     convertedSuccessfully = uint.TryParse(element.InnerText, out intVal);
-                    if (!(convertedSuccessfully && intVal >= 0) || intVal > 65535)
+                    if (!(convertedSuccessfully && intVal >= 0) || intVal > UInt16.MaxValue)
                         convertedSuccessfully = false;
                     break;
                 case "DWORD":
@@ -396,7 +396,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                     case "BYTE":
                         element.Attributes["DATATYPE"].Value = "UINTEGER";
                     	CreateAttributeIfNotExists(element, "MAXVALUE");
-                        SetAttributeValueIfEmptyString(element.Attributes["MAXVALUE"], "255");
+                        SetAttributeValueIfEmptyString(element.Attributes["MAXVALUE"], Byte.MaxValue.ToString());
                     	CreateAttributeIfNotExists(element, "MINVALUE");
                         SetAttributeValueIfEmptyString(element.Attributes["MINVALUE"], "0");    
                         break;

@@ -229,13 +229,13 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                 case "BYTE":
                     {
                         valid = uint.TryParse(element.InnerText, out number);
-                        if (!valid || (number < 0 || number > 255)) valid = false;
+                        if (!valid || (number < 0 || number > byte.MaxValue)) valid = false;
                     }
                     break;
                 case "WORD":
                     {
                         valid = uint.TryParse(element.InnerText, out number);
-                        if (!valid || (number < 0 || number > 0xFFFF)) valid = false;
+                        if (!valid || (number < 0 || number > ushort.MaxValue)) valid = false;
                     }
                     break;
                 case "DWORD":
@@ -361,10 +361,10 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                             att.Value = "UINTEGER";
 
                             CreateAttributeIfNotExists(element, "MAXVALUE");
-                            SetAttributeValueIfEmptyString(element.Attributes["MAXVALUE"], ((byte)255).ToString());
+                            SetAttributeValueIfEmptyString(element.Attributes["MAXVALUE"], byte.MaxValue.ToString());
 
                             CreateAttributeIfNotExists(element, "MINVALUE");
-                            SetAttributeValueIfEmptyString(element.Attributes["MINVALUE"], ((byte)0).ToString());
+                            SetAttributeValueIfEmptyString(element.Attributes["MINVALUE"], byte.MinValue.ToString());
                         }
                         break;
                     case "WORD":
@@ -372,10 +372,10 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                             att.Value = "UINTEGER";
 
                             CreateAttributeIfNotExists(element, "MAXVALUE");
-                            SetAttributeValueIfEmptyString(element.Attributes["MAXVALUE"], ((ushort)65535).ToString());
+                            SetAttributeValueIfEmptyString(element.Attributes["MAXVALUE"], ushort.MaxValue.ToString());
 
                             CreateAttributeIfNotExists(element, "MINVALUE");
-                            SetAttributeValueIfEmptyString(element.Attributes["MINVALUE"], ((ushort)0).ToString());
+                            SetAttributeValueIfEmptyString(element.Attributes["MINVALUE"], ushort.MinValue.ToString());
                         }
                         break;
                     case "DWORD":
@@ -386,7 +386,7 @@ namespace LORRIVEX.Comms.DeviceConfiguration.Configurators
                             SetAttributeValueIfEmptyString(element.Attributes["MAXVALUE"], uint.MaxValue.ToString());
 
                             CreateAttributeIfNotExists(element, "MINVALUE");
-                            SetAttributeValueIfEmptyString(element.Attributes["MINVALUE"], ((uint)0).ToString());
+                            SetAttributeValueIfEmptyString(element.Attributes["MINVALUE"], uint.MinValue.ToString());
                         }
                         break;
                     case "UTCTIME":
